@@ -5,7 +5,7 @@ using System.IO;
 using System.Text;
 
 
-namespace Logging
+namespace zalnotor.Logging
 {
     /// <summary>El nivel de seguridad del registro de nivel</summary>
     internal enum LogLevel

@@ -330,7 +330,7 @@ namespace zalnotor
 				this.currentRuntime = this.GetOrCreateRuntime(runtimeVersion);
 				while(true)
 				{
-					if(NetworkInfo.GetNetWorkStatus() == NetworkStatus.None)
+					if(NetworkInfo.GetNetWorkStatus() == NetworkStatus.Offline)
 					{
 						if(!this.IsRuntimeAvailable())
 						{
@@ -458,7 +458,7 @@ namespace zalnotor
 									canceledGroup = MainView._this.BackDownloader.IsCanceledGroup(groupAltId);
 								}
 							}
-							if(NetworkInfo.GetNetWorkStatus () != NetworkStatus.None && !canceledGroup)
+							if(NetworkInfo.GetNetWorkStatus () != NetworkStatus.Offline && !canceledGroup)
 							{
 								LockScreen(true);
 								this.currentLesson = lesson;
@@ -1426,7 +1426,7 @@ namespace zalnotor
 								if(exists && !this.availableFiles.Contains(filePath))
 								{
 									exists = false;
-									if(NetworkInfo.GetNetWorkStatus() != NetworkStatus.None)
+									if(NetworkInfo.GetNetWorkStatus() != NetworkStatus.Offline)
 									{
 									  exists = ContentDownloader.Download(filePath);
 									}
@@ -1545,7 +1545,7 @@ namespace zalnotor
 										try
 										{
 											string initRecognizedSpeechRecognizer =  this.ExecuteScriptRetCode("(window.ReconocimientoVoz && ReconocimientoVoz.disponible) ? ReconocimientoVoz.disponible.toString() : \"\";");
-											if(initRecognizedSpeechRecognizer == "false" && NetworkInfo.GetNetWorkStatus() != NetworkStatus.None)
+											if(initRecognizedSpeechRecognizer == "false" && NetworkInfo.GetNetWorkStatus() != NetworkStatus.Offline)
 											{
 												this.ExecuteScript("ReconocimientoVoz.Inicializar(ReconocimientoVoz.host, ReconocimientoVoz.idioma, ReconocimientoVoz.descripcionCliente);");
 											}
@@ -1713,7 +1713,7 @@ namespace zalnotor
 							this.SetLessonProgress(false);
 							if(Program.lms_zalnotor)
 							{
-								if(NetworkInfo.GetNetWorkStatus() != NetworkStatus.None)
+								if(NetworkInfo.GetNetWorkStatus() != NetworkStatus.Offline)
 								{
 									string sendUrl;
 									if(query.Contains("Subject="))
@@ -1933,7 +1933,7 @@ namespace zalnotor
 		{
 			Task.Factory.StartNew(()=>
 				{
-					if(NetworkInfo.GetNetWorkStatus () != NetworkStatus.None)
+					if(NetworkInfo.GetNetWorkStatus () != NetworkStatus.Offline)
 					{
 						string url = "http://voicerecog.learning.example/voicerecog.asmx/" + command;
 						try
@@ -1998,7 +1998,7 @@ namespace zalnotor
 				}
 			}
 			catch{}
-			if(NetworkInfo.GetNetWorkStatus () != NetworkStatus.None)
+			if(NetworkInfo.GetNetWorkStatus () != NetworkStatus.Offline)
 			{
 				if(progress)
 				{
@@ -2121,7 +2121,7 @@ namespace zalnotor
 						while(true)
 						{
 							NetworkStatus netStatus = NetworkInfo.GetNetWorkStatus ();
-							if(netStatus == NetworkStatus.None)
+							if(netStatus == NetworkStatus.Offline)
 							{
 								if(!this.IsContentAvailable(contentFiles, false) && !this.downloader)
 								{
@@ -2233,7 +2233,7 @@ namespace zalnotor
 				{
 					data = response.GetResponse();
 				}
-				if(NetworkInfo.GetNetWorkStatus () != NetworkStatus.None)
+				if(NetworkInfo.GetNetWorkStatus () != NetworkStatus.Offline)
 				{
 					string url = "http://content1.learning.example";
 					if(!string.IsNullOrEmpty(Program.cncp_server) && Program.REMOTE_COURSESPATH[0].Contains(Program.cncp_server))

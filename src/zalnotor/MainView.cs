@@ -14,7 +14,6 @@ using Android.Content;
 using Android.Views;
 using Android.Widget;
 using Android.Telephony;
-using Android.Media;
 
 using zalnotor.Utils;
 using zalnotor.DatabaseModels;
@@ -409,7 +408,7 @@ namespace zalnotor
 						Program.REMOTE_COURSESPATH [0] = cncp_url + "/courses/";
 						// On mobile data the course path falls back to the runtime path, and ret
 						// stays false so the caller still runs the CDN and proxy checks.
-						if (NetworkInfo.GetNetWorkStatus () != Status.Mobile) {
+						if (NetworkInfo.GetNetWorkStatus () != NetworkStatus.Mobile) {
 							Program.REMOTE_RUNTIMEPATH [0] = Program.REMOTE_COURSESPATH [0];
 							ret = true;
 						} else {
@@ -632,7 +631,7 @@ namespace zalnotor
 			try {
 				// On mobile data with a proxy configured, Proxy is replaced by an empty WebProxy,
 				// so later requests in this file go out without that proxy.
-				if (!String.IsNullOrEmpty (Program.proxy_server) && NetworkInfo.GetNetWorkStatus () == Status.Mobile) {
+				if (!String.IsNullOrEmpty (Program.proxy_server) && NetworkInfo.GetNetWorkStatus () == NetworkStatus.Mobile) {
 					MainView.Proxy = new WebProxy ();
 				}
 			}
@@ -679,7 +678,7 @@ namespace zalnotor
 				// instead of being left in their old state. A count error (-1) also reaches that
 				// branch.
 				nPending = -1;
-				if (NetworkInfo.GetNetWorkStatus () != Status.Mobile) {
+				if (NetworkInfo.GetNetWorkStatus () != NetworkStatus.Mobile) {
 					MsgBox.MsgBoxResult res = MsgBox.Show ("ResumeDownloadsKey", String.Empty, MsgBox.MsgBoxButton.YesNo);
 					if (res == MsgBox.MsgBoxResult.Yes) {
 						RestorePendigBackDownloads (true);
