@@ -595,7 +595,7 @@ namespace zalnotor
 				{
 					string[] fileData = l.Split(',');
 					string path = fileData[0].Trim();
-					if(!string.IsNullOrEmpty(path))
+					if(!string.IsNullOrEmpty(path) && (fileData.Length < 2 || fileData[1].Trim() != "-1"))
 					{
 						md5FilePath = filePath + path.Replace("/", string.Empty + Path.DirectorySeparatorChar);
 						md5Available = FIO.FileExists(md5FilePath);
@@ -1862,7 +1862,7 @@ namespace zalnotor
 			}
 			catch(Exception ex)
 			{
-				Logging.LogEvent.Log.Warn("Failed to launch the process " + url + "/r/nError: " + ex.Message);
+				Logging.LogEvent.Log.Warn("Failed to launch the process " + url + "\r\nError: " + ex.Message);
 			}
 		}
 		private void OpenPanelSoundDevices(bool recording)

@@ -401,7 +401,7 @@ namespace zalnotor.Utils
             "Votre date système est incorrecte.\r\nS'il vous plaît corriger pour accéder en mode déconnecté.",
             "Ihr Systemdatum ist falsch.\r\nBitte beheben zu können, im Offline-Modus anmelden.",
             "A data do sistema está incorreto.\r\nPor favor, corrigi-lo para ser capaz de entrar em modo offline.",
-            "La data di sistema è corretta.\r\nSi prega di risolvere il problema di essere in grado di accedere in modalità offline.",
+            "La data di sistema non è corretta.\r\nSi prega di risolvere il problema di essere in grado di accedere in modalità offline.",
             "Data System jest nieprawidłowy.\r\nPopraw to, aby móc zalogować się w trybie offline.",
             "Ваша дата система является неправильным.\r\nПожалуйста, исправьте это, чтобы иметь возможность войти в автономном режиме.",
             "您的系统日期不正确。 请修正它能够在离线模式登录。",
