@@ -164,6 +164,8 @@ namespace zalnotor {
 					} catch {
 					}
 					try {
+						this.length = aBytes.Length;
+						this.duration = (long)this.length * 1000 / BYTESPERSEC;
 						if (this.player != null) {
 							this.player.AddAudio(aBytes, 0, aBytes.Length);
 							this.playing = true;

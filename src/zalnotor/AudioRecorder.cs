@@ -131,7 +131,7 @@ namespace zalnotor {
 					if(end < start)
 						end = start;
 					
-					for(long i = wav.Length -4; i > end; i-=4) {		//son 2 canales
+					for(long i = (wav.Length & ~3L) - 3; i > end; i-=4) {		//son 2 canales
 						val = wav[i];
 						if(val > 0x0f && val < 0xf1) {
 							// Likewise keeps 20000 bytes after the last loud frame, limited to the
