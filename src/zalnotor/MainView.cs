@@ -23,7 +23,7 @@ namespace zalnotor
 	[Activity (Label = "Zalnotor", MainLauncher = true, Icon = "@drawable/ic_launcher", ConfigurationChanges 
 		= Android.Content.PM.ConfigChanges.Keyboard | Android.Content.PM.ConfigChanges.KeyboardHidden | Android.Content.PM.ConfigChanges.Orientation | Android.Content.PM.ConfigChanges.ScreenSize)]
 	[IntentFilter(new[] { Android.Content.Intent.ActionMain }, Categories = new[] { Android.Content.Intent.CategoryLauncher} )]
-	class MainView : Activity
+	partial class MainView : Activity
 	{
 		Window window;
 		internal static MainView _this = null;
