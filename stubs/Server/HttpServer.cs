@@ -98,6 +98,7 @@ namespace Server
 
 		public void Start ()
 		{
+			listener.Start ();
 			acceptThread = new Thread (AcceptLoop) { IsBackground = true, Name = "StubServer " + Address };
 			acceptThread.Start ();
 		}
