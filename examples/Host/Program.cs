@@ -70,6 +70,8 @@ static class Program
 				break;
 			}
 		}
+		// End of input: give a session that is closing (back key, exit) the time to save and end.
+		Thread.Sleep (10000);
 		return 0;
 	}
 
