@@ -88,11 +88,18 @@ namespace zalnotor.Tests
 			return Page.Evaluate (script);
 		}
 
+		// The script's value, null while it is undefined or null.
+		internal string Value (string script)
+		{
+			string value = Js (script);
+			return value == "undefined" || value == "null" ? null : value;
+		}
+
 		// The portal's command (the page's own runtime sends it to LMS_AndroidGateway) and its LMS.Return answer.
 		internal string Lms (string query)
 		{
 			string signature = Js ("Portal.Send('" + query + "')");
-			return Until (() => Js ("LMS.answers[" + signature + "] ? JSON.stringify(LMS.answers[" + signature + "]) : null"));
+			return Until (() => Value ("JSON.stringify(LMS.answers[" + signature + "])"));
 		}
 
 		internal void Login ()

@@ -23,7 +23,7 @@ namespace zalnotor.Tests
 				Assert.NotEqual (served, stored);
 				Security.XORBuffer (stored, Security.GetEncryptKey (js), 0);
 				Assert.Equal (served, stored);
-				Assert.Equal ("online", App.Until (() => app.Js ("window.CAEWAY_APP")));
+				Assert.Equal ("online", App.Until (() => app.Value ("window.CAEWAY_APP")));
 				Assert.Equal (1, app.Main.Mdb.TableAccount.Count);
 				Assert.Contains (app.Server.Requests, r => r.Contains ("/check"));
 			}
