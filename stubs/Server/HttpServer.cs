@@ -59,7 +59,7 @@ namespace Server
 
 	public sealed partial class StubServer : IDisposable
 	{
-		readonly TcpListener listener;
+		TcpListener listener;
 		readonly List<Post> posts = new List<Post> ();
 		readonly List<string> requests = new List<string> ();
 		Thread acceptThread;
@@ -103,9 +103,12 @@ namespace Server
 			acceptThread.Start ();
 		}
 
+		// A later Start listens again on the same port.
 		public void Stop ()
 		{
+			int port = Port;
 			listener.Stop ();
+			listener = new TcpListener (IPAddress.Loopback, port);
 		}
 
 		public void Dispose ()
