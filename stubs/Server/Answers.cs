@@ -472,7 +472,8 @@ namespace Server
 		Response CheckUser (Request r)
 		{
 			string result;
-			if (!lms.CheckUser.TryGetValue (r ["curso"], out result))
+			// The licence server is not rebuilt: its stand-in always refuses, so the app's licence check stays in force.
+			if (!lms.CheckUser.TryGetValue (r ["curso"], out result) || result.StartsWith ("ok"))
 				result = "bad license";
 			string jsObject = r ["jsobject"].Length > 0 ? r ["jsobject"] : "ZALNOTOR_APP";
 			return Response.Text (jsObject + ".Result='" + result + "';");

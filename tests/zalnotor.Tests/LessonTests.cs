@@ -51,7 +51,7 @@ namespace zalnotor.Tests
 		}
 
 		// Job 5, external LMS: a LOGIN to a server that is not an LMS of ours opens its own pages; their lessons are
-		// launched once CheckUser allows the licence, and a bad licence is told with CheckUserBadLicenseKey's text.
+		// checked with the licence server (whose stand-in always refuses), and each refusal is told with its own text.
 		[Fact]
 		public void ExternalLmsLaunchIsCheckedWithTheLicenceServer ()
 		{
@@ -61,12 +61,10 @@ namespace zalnotor.Tests
 				app.WaitFor ("page loaded: http://" + external);
 				app.Js ("ExternalLms.Launch(2)");
 				Assert.Equal (Lang.Text ("CheckUserBadLicenseKey").Replace ("{ADDRESS}", "'" + external + "'"), app.Dialog ("1"));
+				app.Js ("ExternalLms.Launch(3)");
+				Assert.Equal (Lang.Text ("CheckUserNoCreditKey") + "\r\n\r\n" + Lang.Text ("CheckUserCreditKey").Replace ("XYZ", "0"), app.Dialog ("1"));
 				Assert.False (app.Main.RunningLesson);
-				app.Js ("ExternalLms.Launch(0)");
-				app.WaitFor ("ContenidoListo");
-				Assert.True (app.Main.RunningLesson);
-				Assert.Contains (app.Server.Requests, r => r.Contains ("/cgatesrv.exe/CheckUser?") && r.Contains ("curso=2001&"));
-				Assert.Equal ("ext-77 12345601", app.Js ("SynolorHtmlCourse.user_id + ' ' + SynolorHtmlCourse.course_base"));
+				Assert.Contains (app.Server.Requests, r => r.Contains ("/cgatesrv.exe/CheckUser?") && r.Contains ("curso=2004&") && r.Contains ("user_id=ext-77"));
 			}
 		}
 
