@@ -36,8 +36,9 @@ namespace zalnotor.Tests
 		}
 
 		// A first start (connect: the connection page is answered with the server's address as content server and
-		// proxy), or, with folder, a start on the device folder and server of an earlier run.
-		internal App (bool connect = true, App earlier = null)
+		// proxy), or, with earlier, a start on the device folder and server of an earlier run; both wait for the portal
+		// unless told not to.
+		internal App (bool connect = true, App earlier = null, bool portal = true)
 		{
 			Server = earlier == null ? new StubServer (StubServer.DefaultDataFolder) : earlier.Server;
 			ownFolder = earlier == null;
@@ -71,7 +72,7 @@ namespace zalnotor.Tests
 				WaitFor ("connection.htm");
 				Page.Request ("cmd://retry?proxy_server=" + Server.Address + "&cncp_server=" + Server.Address);
 			}
-			if (connect || earlier != null)
+			if ((connect || earlier != null) && portal)
 				WaitForPortal ();
 		}
 

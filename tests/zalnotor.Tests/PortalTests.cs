@@ -135,7 +135,7 @@ namespace zalnotor.Tests
 		}
 
 		// Does what ends the app by itself and returns the exit code it ended with.
-		static int Ended (Action action)
+		internal static int Ended (Action action)
 		{
 			int code = -1;
 			ManualResetEventSlim ended = new ManualResetEventSlim ();

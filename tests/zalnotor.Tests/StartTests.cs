@@ -28,5 +28,18 @@ namespace zalnotor.Tests
 				Assert.Contains (app.Server.Requests, r => r.Contains ("/check"));
 			}
 		}
+
+		// Job 1: a database table file that can't be read stops the start with DatabaseErrorKey's text and ends the app.
+		[Fact]
+		public void DamagedDatabaseStopsTheStart ()
+		{
+			using (App app = new App ()) {
+				app.Close ();
+				File.WriteAllText (Path.Combine (app.Folder, "home", "Documents", "Zalnotor-DB", "DB.Lesson.xml"), "<Lesson");
+				using (App again = new App (connect: false, earlier: app, portal: false)) {
+					Assert.Equal (0, PortalTests.Ended (() => Assert.Equal (Lang.Text ("DatabaseErrorKey"), again.Dialog ("1"))));
+				}
+			}
+		}
 	}
 }
