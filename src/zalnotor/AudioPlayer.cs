@@ -62,10 +62,11 @@ namespace zalnotor {
 			try {
 				lock (this.lockthis) {
 					// A file that is already loaded is not read again; on any failure audioFile is
-					// left unchanged or set to empty, so a later call retries.
+					// set to empty, so a later call retries.
 					if (this.audioFile == file)// no cambiar: si da error volver atrás
 						return;
 					this.audioBytes = null;
+					this.audioFile = string.Empty;
 					bool mp3 = file.ToLower().EndsWith(".mp3");
 					if (file.StartsWith("http://") || file.StartsWith("https://")) {
 						var wc = new WebClient();

@@ -1043,6 +1043,7 @@ namespace zalnotor
 											f = file.File;
 											this.ExecuteScript("Content.localFiles.push(\"" + f + "\");");
 											this.AddOrUpdateContentFile(f, crc, false);
+											this.availableFiles.Add(f);
 										}
 									}
 								}
@@ -1487,7 +1488,7 @@ namespace zalnotor
 									if(lang.Length > 0 && !lang.Equals("null"))
 									{
 										string strFiles =  this.ExecuteScriptRetCode("Flujo.caemanifest.GetLangFiles('" + lang + "').join();");
-										this.CheckLoadedLangFiles(lang, strFiles.Split(new Char[] { ',' }));
+										this.CheckLoadedLangFiles(lang, strFiles.Split(new Char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
 									}
 								}
 							}

@@ -454,7 +454,7 @@ namespace zalnotor
 				if (lesson.LessonStatus == "completed") {
 					isCompleted = "true";
 				}
-				string score = ((float)lesson.ScoreRaw / 100).ToString ();
+				string score = ((float)lesson.ScoreRaw / 100).ToString (System.Globalization.CultureInfo.InvariantCulture);
 				if (Program.lms_zalnotor) {
 					ExecuteScript ("Flujo.RegistrarSalidaLeccionZalnotorApp(" + isCompleted + "," + score + ", \"" + lesson.LessonLocation + "\");");
 				} else {
@@ -470,7 +470,7 @@ namespace zalnotor
 				if (lesson.LessonStatus == "completed") {
 					isCompleted = "true";
 				}
-				string score = ((float)lesson.ScoreRaw / 100).ToString ();
+				string score = ((float)lesson.ScoreRaw / 100).ToString (System.Globalization.CultureInfo.InvariantCulture);
 				ExecuteScript ("Flujo.ActualizarLeccionZalnotorApp(" + isCompleted + "," + score + ", \"" + lesson.LessonLocation + "\");");
 			}
 		}

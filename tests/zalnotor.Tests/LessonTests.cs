@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -70,7 +71,8 @@ namespace zalnotor.Tests
 
 		// Job 6: the runtime and course files are stored XOR-encoded, the library index as lib.idx with the server's
 		// name,crc lines; WViewClient serves them decoded; the lesson's own flow (initializecontent, downloadtext,
-		// flujostartok) reaches its ready state; changelang gives the lesson its language's text.
+		// flujostartok) reaches its ready state, each file fetched once; changelang gives the lesson its language's
+		// text, and ends for a language with no files.
 		[Fact]
 		public void LessonContentIsStoredEncodedAndServedDecoded ()
 		{
@@ -89,9 +91,14 @@ namespace zalnotor.Tests
 				Assert.Equal ("Numbers 2 1", app.Js ("[Flujo.titulo, Flujo.pantallas.length, Flujo.tabletAppVersion].join(' ')"));
 				Assert.StartsWith ("company=Example Academy", app.Js ("Flujo.config"));
 				Assert.Equal ("true", app.Js ("Content.localFiles.indexOf('curso12345602/1.paq/caemanifest.xml') >= 0"));
+				App.Until (() => app.Shown ("MostrarIconoDescargando false"));
 				app.Js ("MobileGateway.Send('changelang?lang=es')");
 				app.WaitFor ("Flujo.RealizarCambioIdioma es: ");
 				Assert.Equal (File.ReadAllText (Path.Combine (served, "curso12345602", "1.paq", "ayuda.es.txt")), app.Js ("Flujo.textoIdioma"));
+				Assert.Single (app.Server.Requests, r => r.Contains ("ayuda.es.txt"));
+				app.Js ("MobileGateway.Send('changelang?lang=fr')");
+				app.WaitFor ("Flujo.RealizarCambioIdioma fr: no text", 10000);
+				app.WaitFor ("progress: hidden", 10000);
 			}
 		}
 
@@ -162,24 +169,31 @@ namespace zalnotor.Tests
 		}
 
 		// Job 9: a pause keeps the page's progress in the Lesson row and leaves the lesson running, so after the
-		// resume it goes on to its end.
+		// resume it goes on and is left with that progress; on a Spanish device the portal gets the score as a JavaScript
+		// number.
 		[Fact]
 		public void PauseKeepsTheProgressAndTheLessonGoesOnAfterResume ()
 		{
-			using (App app = new App ()) {
-				app.Login ();
-				app.Launch ("enrolment=501&course_activity=7001");
-				app.Js ("SynolorHtmlCourse.lesson_location = '2'");
-				Device.Pause ();
-				Lesson lesson = Row (app, 7001);
-				Assert.Equal ("2", lesson.LessonLocation);
-				Assert.False (lesson.IsSynchronized);
-				Device.Resume ();
-				Assert.True (app.Main.RunningLesson);
-				Assert.EndsWith ("launcher.htm", app.Page.Url);
-				app.Js ("Flujo.Avanzar()");
-				app.Js ("MobileGateway.Send('exit')");
-				app.WaitFor ("Flujo.RegistrarSalidaLeccionZalnotorApp true 100 2");
+			CultureInfo.DefaultThreadCurrentCulture = new CultureInfo ("es-ES");
+			try {
+				using (App app = new App ()) {
+					app.Login ();
+					app.Launch ("enrolment=501&course_activity=7001");
+					app.Js ("SynolorHtmlCourse.lesson_location = '8'; SynolorHtmlCourse.score = 42.5");
+					Device.Pause ();
+					Lesson lesson = Row (app, 7001);
+					Assert.Equal ("8 4250", lesson.LessonLocation + " " + lesson.ScoreRaw);
+					Assert.False (lesson.IsSynchronized);
+					Device.Resume ();
+					Assert.True (app.Main.RunningLesson);
+					Assert.EndsWith ("launcher.htm", app.Page.Url);
+					app.Js ("MobileGateway.Send('exit')");
+					app.WaitFor ("Flujo.RegistrarSalidaLeccionZalnotorApp false 42.5 8");
+					app.WaitFor ("Flujo.LessonFinished");
+					Assert.Equal ("8 4250", app.Server.Lesson (501, 7001).Location + " " + app.Server.Lesson (501, 7001).ScoreRaw);
+				}
+			} finally {
+				CultureInfo.DefaultThreadCurrentCulture = null;
 			}
 		}
 

@@ -87,14 +87,21 @@ namespace zalnotor.Tests
 			}
 		}
 
-		// Audio that cannot play ends at once, so the page is not left waiting: a missing course file, and a recording
-		// played back before any was made.
+		// Audio that cannot play ends at once, so the page is not left waiting: a missing course file (after which the
+		// file played before it sounds again), and a recording played back before any was made.
 		[Fact]
 		public void AudioThatCannotPlayEndsAtOnce ()
 		{
+			byte[] tono = File.ReadAllBytes (Path.Combine (Server.StubServer.DefaultDataFolder, "courses", Tono));
 			using (App app = StartLesson ()) {
+				Send (app, "playaudio?file=" + Tono);
+				app.WaitFor ("SoundEnded");
 				Send (app, "playaudio?file=curso12345601/audio.paq/missing.wav");
 				app.WaitFor ("SoundEnded", 5000);
+				Send (app, "playaudio?file=" + Tono);
+				app.WaitFor ("SoundEnded");
+				byte[] speaker = Speaker (app);
+				Assert.True (Find (speaker, tono, 46, Buffer, Find (speaker, tono, 46, Buffer) + Buffer) > 0, "the file played before the missing one was silent");
 				Send (app, "playrecordedaudio?recorderId=1");
 				app.WaitFor ("AudioRecorder_ReproduccionTerminada", 5000);
 			}
