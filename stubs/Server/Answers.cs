@@ -189,6 +189,8 @@ namespace Server
 					return SiteConfig (r);
 				if (path.StartsWith ("/voicerecog.asmx/", StringComparison.Ordinal))
 					return VoiceRecog (path.Substring ("/voicerecog.asmx/".Length), r);
+				if (path == "/viewer")
+					return Viewer (r);
 				if (path == "/external" || path == "/external/")
 					return ExternalPage ();
 				return Response.NotFound ();

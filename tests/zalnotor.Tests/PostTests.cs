@@ -127,7 +127,7 @@ namespace zalnotor.Tests
 		}
 
 		// Job 12: a document from the portal opens PdfViewActivity with Android's progress dialog, the manual's URL
-		// resolved by getcoursemanualurl.rails; GET_VCR_URL's link and a lesson's VCR link start the VCR app (an
+		// resolved by getcoursemanualurl.rails and shown in the document viewer; GET_VCR_URL's link and a lesson's VCR link start the VCR app (an
 		// ActionView intent); a lesson's page link opens in PdfViewActivity.
 		[Fact]
 		public void DocumentsAndLinksOpen ()
@@ -138,8 +138,12 @@ namespace zalnotor.Tests
 				app.Js ("Portal.Send('cmd=OPEN_BROWSER&title=Manual&url=' + encodeURIComponent('" + manual + "'))");
 				app.WaitFor ("activity: PdfViewActivity");
 				app.WaitFor ("progress: " + Lang.Text ("Cargando"));
-				App.Until (() => app.Server.Requests.Any (r => r.Contains ("/aula/mycourses/getcoursemanualurl.rails?course=12345601")));
-				app.Dialog (Lang.Text ("AcceptKey"));
+				string viewer = "https://docs.google.com/viewer?embedded=true&url=" + Uri.EscapeDataString ("http://" + app.Server.Address + "/courses/docs/12345601.pdf");
+				app.WaitFor ("page loaded: " + viewer);
+				app.WaitFor ("progress: hidden");
+				Assert.Contains ("<h1>12345601.pdf</h1>", Device.ScreenWebView.Request (viewer));
+				Assert.Contains (app.Server.Requests, r => r.Contains ("/aula/mycourses/getcoursemanualurl.rails?course=12345601"));
+				Assert.Empty (Device.Dialogs);
 				Device.Back ();
 				App.Until (() => Device.Current is MainView);
 

@@ -59,9 +59,10 @@ namespace Android.App
 
 		public override void Show()
 		{
-			if (!IsShowing)
-				Log.Print("dialog: " + Title + ": " + Message + " [" + string.Join(" | ", Buttons) + "]");
+			if (IsShowing)
+				return;
 			base.Show();
+			Log.Print("dialog: " + Title + ": " + Message + " [" + string.Join(" | ", Buttons) + "]");
 		}
 
 		internal bool Press(string button)

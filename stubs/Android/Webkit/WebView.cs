@@ -174,6 +174,10 @@ namespace Android.Webkit
 #pragma warning disable SYSLIB0014
 			IWebProxy proxy = WebRequest.DefaultWebProxy;
 #pragma warning restore SYSLIB0014
+			// These machines reach no https site: through the proxy, an https address is asked of the proxy as a plain
+			// request, which the server stand-in answers (its document viewer among them).
+			if (proxy != null && url.StartsWith("https://") && !proxy.IsBypassed(new System.Uri(url)))
+				url = "http://" + url.Substring("https://".Length);
 			try
 			{
 				using (HttpClientHandler handler = new HttpClientHandler { Proxy = proxy, UseProxy = proxy != null })
