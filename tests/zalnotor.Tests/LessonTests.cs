@@ -190,7 +190,8 @@ namespace zalnotor.Tests
 					app.Js ("MobileGateway.Send('exit')");
 					app.WaitFor ("Flujo.RegistrarSalidaLeccionZalnotorApp false 42.5 8");
 					app.WaitFor ("Flujo.LessonFinished");
-					Assert.Equal ("8 4250", app.Server.Lesson (501, 7001).Location + " " + app.Server.Lesson (501, 7001).ScoreRaw);
+					LessonState state = app.Server.Lesson (501, 7001);
+					Assert.Equal ("8 4250", state.Location + " " + state.ScoreRaw);
 				}
 			} finally {
 				CultureInfo.DefaultThreadCurrentCulture = null;

@@ -12,13 +12,13 @@ namespace zalnotor.Tests
 		const string Campana = "curso12345601/audio.paq/campana.mp3";
 		const int Buffer = 4096;
 		const int Quiet = 13230, Loud = 6615;
+		static readonly byte[] tono = File.ReadAllBytes (Path.Combine (Server.StubServer.DefaultDataFolder, "courses", Tono));
 
 		// Job 7: a course WAV and the MP3 (stored and over http) play through AudioPlayer to the speaker, from the
 		// start or a position, with currentTime updates and SoundEnded; stopaudio cuts the sound short.
 		[Fact]
 		public void LessonAudioReachesTheSpeaker ()
 		{
-			byte[] tono = File.ReadAllBytes (Path.Combine (Server.StubServer.DefaultDataFolder, "courses", Tono));
 			using (App app = StartLesson ()) {
 				Send (app, "playaudio?file=" + Tono);
 				app.WaitFor ("SoundEnded");
@@ -92,7 +92,6 @@ namespace zalnotor.Tests
 		[Fact]
 		public void AudioThatCannotPlayEndsAtOnce ()
 		{
-			byte[] tono = File.ReadAllBytes (Path.Combine (Server.StubServer.DefaultDataFolder, "courses", Tono));
 			using (App app = StartLesson ()) {
 				Send (app, "playaudio?file=" + Tono);
 				app.WaitFor ("SoundEnded");

@@ -127,8 +127,8 @@ namespace zalnotor.Tests
 		}
 
 		// Job 12: a document from the portal opens PdfViewActivity with Android's progress dialog, the manual's URL
-		// resolved by getcoursemanualurl.rails and shown in the document viewer; GET_VCR_URL's link and a lesson's VCR link start the VCR app (an
-		// ActionView intent); a lesson's page link opens in PdfViewActivity.
+		// resolved by getcoursemanualurl.rails and shown in the document viewer; GET_VCR_URL's link and a lesson's VCR
+		// link start the VCR app (an ActionView intent); a lesson's page link opens in PdfViewActivity.
 		[Fact]
 		public void DocumentsAndLinksOpen ()
 		{
