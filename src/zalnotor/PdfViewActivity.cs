@@ -26,6 +26,7 @@ namespace zalnotor
         private ProgressDialog progressDialog;
         private WebView webView;
         private string loadUrl;
+        private bool started;
 
         protected override void OnCreate(Bundle savedInstanceState)
         {
@@ -34,8 +35,8 @@ namespace zalnotor
             MainView._this.viewingPdf = true;
             base.OnCreate(savedInstanceState);
 
-            // Allows network calls on the UI thread, which the manual URL download in OnStart
-            // makes.
+            // Allows network calls on the UI thread (the manual URL download in OnStart runs on a
+            // worker thread).
             StrictMode.ThreadPolicy policy = new StrictMode.ThreadPolicy.Builder().PermitAll().Build();
             StrictMode.SetThreadPolicy(policy);
 
@@ -80,35 +81,46 @@ namespace zalnotor
         protected override void OnStart()
         {
             base.OnStart();
-     
+            // The document is loaded once; coming back to the viewer keeps the page and its position.
+            if (started) {
+                return;
+            }
+            started = true;
+
             // Falls back to the original URL if the manual lookup fails.
             string lu = this.loadUrl;
 
-            if(lu.ToLower().Contains("getcoursemanual.rails")) {
-                try
-                {
-                    using (var webClient = new System.Net.WebClient())
+            // The manual lookup runs on a worker thread, so a slow server doesn't freeze the screen; the page is
+            // loaded on the UI thread.
+            System.Threading.Tasks.Task.Run(() => {
+                if(lu.ToLower().Contains("getcoursemanual.rails")) {
+                    try
                     {
-                        webClient.Proxy = MainView.Proxy;
-                        // The manual endpoint returns the real document URL as text; that text
-                        // replaces the URL to load.
-                        lu = webClient.DownloadString(this.loadUrl.Replace("getcoursemanual.rails", "getcoursemanualurl.rails"));
+                        using (var webClient = new System.Net.WebClient())
+                        {
+                            webClient.Proxy = MainView.Proxy;
+                            // The manual endpoint returns the real document URL as text; that text
+                            // replaces the URL to load.
+                            lu = webClient.DownloadString(this.loadUrl.Replace("getcoursemanual.rails", "getcoursemanualurl.rails"));
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine("Download error: " + ex.Message);
                     }
                 }
-                catch (Exception ex)
-                {
-                    Console.WriteLine("Download error: " + ex.Message);
-                }
-            }
 
-            // Document URLs are tested on the original URL, but the resolved one is what goes to
-            // the Google Docs viewer, encoded as a query value.
-            if (this.loadUrl.ToLower().EndsWith(".pdf") || this.loadUrl.ToLower().Contains("getsyllabus.rails") || this.loadUrl.ToLower().Contains("getcoursesyllabus.rails") || this.loadUrl.ToLower().Contains("dexwayguide.rails") || this.loadUrl.ToLower().Contains("getmanual.rails") || this.loadUrl.ToLower().Contains("getcoursemanual.rails") || this.loadUrl.ToLower().Contains("getcertificate.rails") || this.loadUrl.ToLower().Contains("getpdf.rails")) {
-                webView.LoadUrl("https://docs.google.com/viewer?embedded=true&url=" + Android.Net.Uri.Encode(lu));
-            }
-            else {
-                webView.LoadUrl(lu);
-            }
+                RunOnUiThread(() => {
+                    // Document URLs are tested on the original URL, but the resolved one is what goes to
+                    // the Google Docs viewer, encoded as a query value.
+                    if (this.loadUrl.ToLower().EndsWith(".pdf") || this.loadUrl.ToLower().Contains("getsyllabus.rails") || this.loadUrl.ToLower().Contains("getcoursesyllabus.rails") || this.loadUrl.ToLower().Contains("dexwayguide.rails") || this.loadUrl.ToLower().Contains("getmanual.rails") || this.loadUrl.ToLower().Contains("getcoursemanual.rails") || this.loadUrl.ToLower().Contains("getcertificate.rails") || this.loadUrl.ToLower().Contains("getpdf.rails")) {
+                        webView.LoadUrl("https://docs.google.com/viewer?embedded=true&url=" + Android.Net.Uri.Encode(lu));
+                    }
+                    else {
+                        webView.LoadUrl(lu);
+                    }
+                });
+            });
         }
 
         /// <summary>

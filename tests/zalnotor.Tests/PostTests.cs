@@ -60,15 +60,17 @@ namespace zalnotor.Tests
 		}
 
 		// A post that fails (server gone) is kept as data/post_*.dat, and sent when the portal updates its lessons
-		// online (here at the lesson's exit); the kept file is then gone.
+		// online (here at the lesson's exit); the kept file is then gone. One the server refuses stays kept.
 		[Fact]
 		public void FailedPostIsKeptAndSentLater ()
 		{
 			using (App app = MediaTests.StartLesson ()) {
+				MediaTests.Send (app, "sendpost?url=" + Uri.EscapeDataString ("http://" + app.Server.Address + "/aula/mycourses/none.rails") + "&text=x");
+				string refused = App.Until (() => Directory.GetFiles (app.Data, "post_*.dat").SingleOrDefault ());
 				app.Offline ();
 				MediaTests.Send (app, "senddoubt?text=later");
 				app.WaitFor ("VentanaMensajeTutor.ErrorEnEnvioMensaje");
-				string kept = Directory.GetFiles (app.Data, "post_*.dat").Single ();
+				string kept = Directory.GetFiles (app.Data, "post_*.dat").Single (f => f != refused);
 				Assert.Contains ("senddoubt.rails", File.ReadAllText (kept));
 
 				app.Server.Start ();
@@ -77,6 +79,7 @@ namespace zalnotor.Tests
 				app.WaitFor ("Flujo.LessonFinished");
 				Assert.Equal ("later", Last (app, "senddoubt.rails").Form ["text"]);
 				Assert.False (File.Exists (kept));
+				Assert.True (File.Exists (refused));
 			}
 		}
 
@@ -142,7 +145,10 @@ namespace zalnotor.Tests
 				app.WaitFor ("page loaded: " + viewer);
 				app.WaitFor ("progress: hidden");
 				Assert.Contains ("<h1>12345601.pdf</h1>", Device.ScreenWebView.Request (viewer));
-				Assert.Contains (app.Server.Requests, r => r.Contains ("/aula/mycourses/getcoursemanualurl.rails?course=12345601"));
+				Device.Pause ();
+				Device.Resume ();
+				System.Threading.Thread.Sleep (1000);
+				Assert.Single (app.Server.Requests, r => r.Contains ("/aula/mycourses/getcoursemanualurl.rails?course=12345601"));
 				Assert.Empty (Device.Dialogs);
 				Device.Back ();
 				App.Until (() => Device.Current is MainView);

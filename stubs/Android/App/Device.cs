@@ -123,8 +123,12 @@ namespace Android.App
 			Run(() =>
 			{
 				Activity activity = Current;
+				// Coming back from the background starts the activity again, then resumes it.
 				if (activity != null && activity.State == Activity.Lifecycle.Paused)
+				{
+					activity.OnStart();
 					activity.OnResume();
+				}
 			});
 		}
 
