@@ -8,14 +8,6 @@ namespace zalnotor
 {
     class WViewClient : WebViewClient
     {
-        #region Propiedades
-        private byte[] key;
-        /// <summary>
-        /// Shared read buffer, so requests for this client must not be served at the same time.
-        /// </summary>
-        private byte[] buffer = new byte[4096];
-        #endregion
-
         #region Constructores
         public WViewClient()
         {
@@ -90,6 +82,7 @@ namespace zalnotor
                 {
                     localPath = localPath.Substring(0, i);
                 }
+                localPath = Uri.UnescapeDataString(localPath);
                 string lowerPath = localPath.ToLower();
 
                 //Android has local files names case sensitive.
@@ -120,7 +113,7 @@ namespace zalnotor
                         }
                     }
 
-                    key = null;
+                    byte[] key = null;
                     // Launcher, connection and download pages and mp4 files are stored plain;
                     // every other file gets a key derived from its path.
                     if (!lowerPath.EndsWith("start.htm") && !lowerPath.EndsWith("launcher.htm") && !lowerPath.EndsWith("downloader.htm") && !lowerPath.EndsWith("connection.htm") && !lowerPath.EndsWith(".mp4"))
@@ -132,20 +125,22 @@ namespace zalnotor
                     {
                         Stream input = File.OpenRead(lowerPath);
                         MemoryStream output = new MemoryStream();
+                        // Each request reads through its own buffer, so requests can be served at the same time.
+                        byte[] buffer = new byte[4096];
 
                         // co is the running file offset, passed so the key position carries on
                         // across 4096-byte chunks.
                         int count, co = 0;
 
-                        while ((count = input.Read(this.buffer, 0, this.buffer.Length)) > 0)
+                        while ((count = input.Read(buffer, 0, buffer.Length)) > 0)
                         {
                             if (key != null)
                             {
-                                zalnotor.Utils.Security.XORBuffer(this.buffer, key, co, count);
+                                zalnotor.Utils.Security.XORBuffer(buffer, key, co, count);
                             }
 
                             co += count;
-                            output.Write(this.buffer, 0, count);
+                            output.Write(buffer, 0, count);
                         }
                         output.Flush();
                         input.Close();

@@ -58,7 +58,8 @@ namespace zalnotor.Tests
 			}
 		}
 
-		// WViewClient serves the data folder decoded, except the local pages, which are stored plain.
+		// WViewClient serves the data folder decoded, except the local pages, which are stored plain; requests served
+		// at the same time each get their own file.
 		[Fact]
 		public void ServedPathsStayInTheDataFolder ()
 		{
@@ -84,6 +85,7 @@ namespace zalnotor.Tests
 				Assert.Equal (plain, serve ("http://app_content/data/Sub/LIB.js?v=1#top", "application/x-javascript"));
 				Assert.Equal (plain, serve ("ms-appdata:///local/data/sub/other.htm#a?b", "text/html"));
 				Assert.Equal (plain, serve ("file://" + Path.Combine (app.Data, "sub", "lib.js"), "application/x-javascript"));
+				System.Threading.Tasks.Parallel.For (0, 200, n => Assert.Equal (plain, serve ("http://app_content/data/sub/" + (n % 2 == 0 ? "lib.js" : "other.htm"), n % 2 == 0 ? "application/x-javascript" : "text/html")));
 				foreach (string name in new [] { "start.htm", "launcher.htm", "downloader.htm", "connection.htm" })
 					Assert.Equal (File.ReadAllBytes (Path.Combine (app.Data, name)), serve ("http://app_content/data/" + name, "text/html"));
 				Assert.Empty (serve ("http://app_content/../secret.txt", "text/plain"));
