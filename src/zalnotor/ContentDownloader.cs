@@ -49,8 +49,8 @@ namespace zalnotor {
 				wr.Proxy = MainView.Proxy;
 				wr.Timeout = 60000;// 60 sec
 				wr.AllowWriteStreamBuffering = false;
-				WebResponse resp = wr.GetResponse();
-				Stream stream = resp.GetResponseStream();
+				using WebResponse resp = wr.GetResponse();
+				using Stream stream = resp.GetResponseStream();
 				var compmso = new MemoryStream();
 				Compress.CopyStream(stream, compmso, false);
 				stream.Dispose();
@@ -110,8 +110,8 @@ namespace zalnotor {
 				wr.Proxy = MainView.Proxy;
 				wr.Timeout = 60000;// 60 sec
 				wr.AllowWriteStreamBuffering = false;
-				WebResponse resp = wr.GetResponse();
-				Stream stream = resp.GetResponseStream();
+				using WebResponse resp = wr.GetResponse();
+				using Stream stream = resp.GetResponseStream();
 				
 				var br0 = new BinaryReader(stream);
 				// Reads only the first 4 bytes of the remote file as its CRC; on failure returns
@@ -161,8 +161,8 @@ namespace zalnotor {
 				wr.Proxy = MainView.Proxy;
 				wr.Timeout = 60000;// 60 sec
 				wr.AllowWriteStreamBuffering = false;
-				WebResponse resp = wr.GetResponse();
-				Stream stream = resp.GetResponseStream();
+				using WebResponse resp = wr.GetResponse();
+				using Stream stream = resp.GetResponseStream();
 				byte[] enc = Security.GetEncryptKey(storageFile);
 				using(var fs = File.Open(storageFile, FileMode.Create, FileAccess.Write)) {
 					byte[] buffer = new byte[4096];

@@ -68,7 +68,7 @@ namespace zalnotor
 			this.webView.Settings.DisplayZoomControls = false;
 			if ((int)Build.VERSION.SdkInt >= 16)
 			{
-				this.webView.Settings.AllowUniversalAccessFromFileURLs = true;
+				this.webView.Settings.AllowUniversalAccessFromFileURLs = false;
 				if ((int)Build.VERSION.SdkInt >= 17)
 				{
 					this.webView.Settings.MediaPlaybackRequiresUserGesture = false;
@@ -181,7 +181,7 @@ namespace zalnotor
 		{
 			try
 			{
-				bool ok = false;
+				bool ok = false, failed = false;
 				this.pageLoaded = false;
 				MainView._this.InvokeOnMainThread(() =>
 					{
@@ -196,11 +196,12 @@ namespace zalnotor
 						catch(Exception ex)
 						{
 							Logging.LogEvent.Log.Error("Load page error: " + ex.Message);
+							failed = true;
 							return;
 						}
 						ok = true;
 					});
-				while(!this.ewh_Loaded.WaitOne(0) || !ok) Thread.Sleep(10);
+				while((!this.ewh_Loaded.WaitOne(0) || !ok) && !failed) Thread.Sleep(10);
 			}
 			catch{}
 		}
@@ -508,7 +509,7 @@ namespace zalnotor
 				this.ExecuteScript("window.CAEWAY_SLOWHARDWARE=true;");
 			}
 			string userId = string.Empty;
-			if (MainView._this.Account.UserId != null) userId = MainView._this.Account.UserId;
+			if (MainView._this.Account.UserId != null) userId = Text.jsStringEncode(MainView._this.Account.UserId);
 			string userFullName = string.Empty;
 			if (MainView._this.Account.UserFullName != null) userFullName = Text.jsStringEncode(MainView._this.Account.UserFullName);
 			string userLang = string.Empty;
@@ -529,13 +530,13 @@ namespace zalnotor
 				}
 			}
 			catch{}
-			string lessonLocation = currentLesson.LessonLocation;
+			string lessonLocation = Text.jsStringEncode(currentLesson.LessonLocation);
 			currentLesson.LastAccess = this.lastSessionTime = DateTime.UtcNow.Ticks / 10000000;
 			string strChapter = this.chapter > 0 ? "SynolorHtmlCourse.capitulo = " + this.chapter + ";\r\n" : string.Empty;
 			string script = "" +
 				"SynolorHtmlCourse.runtime_path = 'runtimes/runtime" + this.currentRuntime.Version + "/';\r\n" +
 				"SynolorHtmlCourse.course_path = 'curso" + currentLesson.CourseBase + "/';\r\n" +
-					"SynolorHtmlCourse.host = '" + this.currentLesson.Host + "';\r\n" +
+					"SynolorHtmlCourse.host = '" + Text.jsStringEncode(this.currentLesson.Host) + "';\r\n" +
 					"SynolorHtmlCourse.course_title = '" + title + "';\r\n" +
 					"SynolorHtmlCourse.enrolment_id = " + this.currentLesson.EnrolmentId + ";\r\n" +
 					"SynolorHtmlCourse.lesson_base = " + this.currentLesson.LessonBase + ";\r\n" +
@@ -2203,7 +2204,7 @@ namespace zalnotor
 					foreach(string file in fileList)
 					{
 						f = "data" + Path.DirectorySeparatorChar + file.Replace("/", string.Empty + Path.DirectorySeparatorChar);
-						while(!FIO.FileExists(f))
+						while(!FIO.FileExists(f) && this.ExecuteScriptRetCode("Content.downloading") == "true")
 						{
 							Thread.Sleep(10);
 						}

@@ -91,7 +91,7 @@ namespace zalnotor
 			webView.Settings.AllowContentAccess = true;
 			webView.Settings.AllowFileAccess = true;
 			if (Build.VERSION.SdkInt >= BuildVersionCodes.Jellybean) {
-				webView.Settings.AllowUniversalAccessFromFileURLs = true;
+				webView.Settings.AllowUniversalAccessFromFileURLs = false;
 				if (Build.VERSION.SdkInt >= BuildVersionCodes.JellybeanMr1) {
 					webView.Settings.MediaPlaybackRequiresUserGesture = false;
 				}
@@ -274,13 +274,13 @@ namespace zalnotor
 			ExecuteScript (script);
 		}
 
-		// This method launches a Lms page on HTTP mode from the server
+		// This method launches a Lms page on HTTPS mode from the server
 		private void StartLMS ()
 		{
 			ewh_Loaded.Reset ();
 			pageLoaded = false;
 			MainView._this.Account.Server = currentHost = server;
-			string page = "http://" + server;
+			string page = "https://" + server;
 			MainView._this.InvokeOnMainThread (() => {
 				webView.Settings.SetSupportZoom (true);
 				webView.Settings.BuiltInZoomControls = true;
@@ -456,9 +456,9 @@ namespace zalnotor
 				}
 				string score = ((float)lesson.ScoreRaw / 100).ToString (System.Globalization.CultureInfo.InvariantCulture);
 				if (Program.lms_zalnotor) {
-					ExecuteScript ("Flujo.RegistrarSalidaLeccionZalnotorApp(" + isCompleted + "," + score + ", \"" + lesson.LessonLocation + "\");");
+					ExecuteScript ("Flujo.RegistrarSalidaLeccionZalnotorApp(" + isCompleted + "," + score + ", \"" + Text.jsStringEncode (lesson.LessonLocation) + "\");");
 				} else {
-					ExecuteScript ("Flujo.SalirLeccionZalnotorApp(" + isCompleted + "," + score + ", \"" + lesson.LessonLocation + "\");");
+					ExecuteScript ("Flujo.SalirLeccionZalnotorApp(" + isCompleted + "," + score + ", \"" + Text.jsStringEncode (lesson.LessonLocation) + "\");");
 				}
 			}
 		}
@@ -471,7 +471,7 @@ namespace zalnotor
 					isCompleted = "true";
 				}
 				string score = ((float)lesson.ScoreRaw / 100).ToString (System.Globalization.CultureInfo.InvariantCulture);
-				ExecuteScript ("Flujo.ActualizarLeccionZalnotorApp(" + isCompleted + "," + score + ", \"" + lesson.LessonLocation + "\");");
+				ExecuteScript ("Flujo.ActualizarLeccionZalnotorApp(" + isCompleted + "," + score + ", \"" + Text.jsStringEncode (lesson.LessonLocation) + "\");");
 			}
 		}
 
@@ -572,9 +572,9 @@ namespace zalnotor
 									zalnotorResponse = streamReader.ReadToEnd ();
 								}
 								wcResponse.Close ();
+								File.Delete (postFile);
 							} catch {
 							}
-							File.Delete (postFile);
 						}
 					}
 				} catch {

@@ -733,10 +733,9 @@ namespace zalnotor
 										// back downloader.
 										if (f.File == fileMaster) {
 											fileLesson = f;
-											// 6 is used when Version does not parse; TryParse
-											// still overwrites it with 0 on failure.
+											// 6 is used when Version does not parse.
 											short version = 6;
-											Int16.TryParse (f.Version, out version);
+											if (!Int16.TryParse (f.Version, out version)) version = 6;
 											lmsPage.DownloadLessonFiles(lesson.Course, lesson.Lesson, String.Empty, version, true, String.Empty);
 										} else {
 											backDownloader.DownloadFile (f, fileMaster);

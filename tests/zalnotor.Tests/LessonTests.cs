@@ -51,15 +51,15 @@ namespace zalnotor.Tests
 			}
 		}
 
-		// Job 5, external LMS: a LOGIN to a server that is not an LMS of ours opens its own pages; their lessons are
+		// Job 5, external LMS: a LOGIN to a server that is not an LMS of ours opens its own pages over https; their lessons are
 		// checked with the licence server (whose stand-in always refuses), and each refusal is told with its own text.
 		[Fact]
 		public void ExternalLmsLaunchIsCheckedWithTheLicenceServer ()
 		{
 			using (App app = new App ()) {
-				string external = app.Server.Address + "/external";
+				string external = "lms.external.example/external";
 				app.Js ("Portal.Send('cmd=LOGIN&user=alumno&password=alumno123&server=" + external + "')");
-				app.WaitFor ("page loaded: http://" + external);
+				app.WaitFor ("page loaded: https://" + external);
 				app.Js ("ExternalLms.Launch(2)");
 				Assert.Equal (Lang.Text ("CheckUserBadLicenseKey").Replace ("{ADDRESS}", "'" + external + "'"), app.Dialog ("1"));
 				app.Js ("ExternalLms.Launch(3)");
@@ -72,7 +72,7 @@ namespace zalnotor.Tests
 		// Job 6: the runtime and course files are stored XOR-encoded, the library index as lib.idx with the server's
 		// name,crc lines; WViewClient serves them decoded; the lesson's own flow (initializecontent, downloadtext,
 		// flujostartok) reaches its ready state, each file fetched once; changelang gives the lesson its language's
-		// text, and ends for a language with no files.
+		// text, and ends for a language with no files or a file that is not there.
 		[Fact]
 		public void LessonContentIsStoredEncodedAndServedDecoded ()
 		{
@@ -99,6 +99,10 @@ namespace zalnotor.Tests
 				app.Js ("MobileGateway.Send('changelang?lang=fr')");
 				app.WaitFor ("Flujo.RealizarCambioIdioma fr: no text", 10000);
 				app.WaitFor ("progress: hidden", 10000);
+				File.Delete (Path.Combine (app.Data, "curso12345602", "1.paq", "ayuda.en.txt"));
+				app.Js ("MobileGateway.Send('changelang?lang=en')");
+				app.WaitFor ("progress: hidden", 10000);
+				App.Until (() => app.Shown ("Flujo.RealizarCambioIdioma en: "));
 			}
 		}
 
@@ -169,8 +173,8 @@ namespace zalnotor.Tests
 		}
 
 		// Job 9: a pause keeps the page's progress in the Lesson row and leaves the lesson running, so after the
-		// resume it goes on and is left with that progress; on a Spanish device the portal gets the score as a JavaScript
-		// number.
+		// resume it goes on and is left with that progress, which the next launch starts from; on a Spanish device the
+		// portal gets the score as a JavaScript number.
 		[Fact]
 		public void PauseKeepsTheProgressAndTheLessonGoesOnAfterResume ()
 		{
@@ -179,19 +183,22 @@ namespace zalnotor.Tests
 				using (App app = new App ()) {
 					app.Login ();
 					app.Launch ("enrolment=501&course_activity=7001");
-					app.Js ("SynolorHtmlCourse.lesson_location = '8'; SynolorHtmlCourse.score = 42.5");
+					app.Js ("SynolorHtmlCourse.lesson_location = \"8 'b'\"; SynolorHtmlCourse.score = 42.5");
 					Device.Pause ();
 					Lesson lesson = Row (app, 7001);
-					Assert.Equal ("8 4250", lesson.LessonLocation + " " + lesson.ScoreRaw);
+					Assert.Equal ("8 'b' 4250", lesson.LessonLocation + " " + lesson.ScoreRaw);
 					Assert.False (lesson.IsSynchronized);
 					Device.Resume ();
 					Assert.True (app.Main.RunningLesson);
 					Assert.EndsWith ("launcher.htm", app.Page.Url);
 					app.Js ("MobileGateway.Send('exit')");
-					app.WaitFor ("Flujo.RegistrarSalidaLeccionZalnotorApp false 42.5 8");
+					app.WaitFor ("Flujo.RegistrarSalidaLeccionZalnotorApp false 42.5 8 'b'");
 					app.WaitFor ("Flujo.LessonFinished");
 					LessonState state = app.Server.Lesson (501, 7001);
-					Assert.Equal ("8 4250", state.Location + " " + state.ScoreRaw);
+					Assert.Equal ("8 'b' 4250", state.Location + " " + state.ScoreRaw);
+					App.Until (() => !app.Main.RunningLesson);
+					app.Launch ("enrolment=501&course_activity=7001");
+					Assert.True (app.Shown ("lesson ready at screen 8 of 2"));
 				}
 			} finally {
 				CultureInfo.DefaultThreadCurrentCulture = null;
