@@ -68,7 +68,8 @@ namespace zalnotor.Tests
 			Assert.Equal (0, Time.StrToNum (text));
 		}
 
-		// Downloads XOR what each network read gives (up to 4096 bytes) with the running offset: that must equal one pass.
+		// Downloads XOR what each network read gives (up to 4096 bytes) with the running offset: that must equal one pass,
+		// and so must a read of part of a stored file.
 		[Fact]
 		public void XorInChunksWithOffsetIsOnePass ()
 		{
@@ -88,6 +89,10 @@ namespace zalnotor.Tests
 			Assert.Equal (whole, chunked);
 			Security.XORBuffer (whole, key, 0);
 			Assert.Equal (plain, whole);
+			string file = Path.GetTempFileName ();
+			Security.WriteEncryptedBytes (file, plain);
+			Assert.Equal (plain.Skip (1003).Take (500), Security.ReadEncryptedBytes (file, 1003, 500));
+			File.Delete (file);
 		}
 
 		[Fact]

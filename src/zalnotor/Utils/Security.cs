@@ -65,7 +65,7 @@ namespace zalnotor.Utils
             fs.Read(buffer, 0, len);
             fs.Close();
 
-            XORBuffer(buffer, path);
+            XORBuffer(buffer, GetEncryptKey(path), pos);
             return buffer;
         }
 
