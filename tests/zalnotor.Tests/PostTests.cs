@@ -12,8 +12,9 @@ namespace zalnotor.Tests
 {
 	public class PostTests
 	{
-		// Job 10: sendpost (callback OK), senddoubt, sendaudio and sendemail (with the recording made for it) kept by
-		// the server; voice recognition relays the server's answers to ReconocimientoVoz.ajax.
+		// Job 10: sendpost (callback OK; a long text with an emoji at the 2000th character whole), senddoubt, sendaudio
+		// and sendemail (with the recording made for it) kept by the server; voice recognition relays the server's
+		// answers to ReconocimientoVoz.ajax.
 		[Fact]
 		public void PostsReachTheServer ()
 		{
@@ -23,6 +24,10 @@ namespace zalnotor.Tests
 				MediaTests.Send (app, "sendpost?url=" + Uri.EscapeDataString (url) + "&callback=answer&text=hola");
 				app.WaitFor ("answer OK");
 				Assert.Equal ("hola", Last (app, "senddoubt.rails").Form ["text"]);
+				string text = new string ('a', 1999) + "\U0001F600";
+				MediaTests.Send (app, "sendpost?url=" + Uri.EscapeDataString (url) + "&callback=answer&text=" + Uri.EscapeDataString (text));
+				app.WaitFor ("answer OK");
+				Assert.Equal (text, Last (app, "senddoubt.rails").Form ["text"]);
 				MediaTests.Send (app, "senddoubt?text=" + Uri.EscapeDataString ("¿Qué tal?"));
 				app.WaitFor ("VentanaMensajeTutor.MensajeEnviadoOK");
 				Post doubt = Last (app, "senddoubt.rails");

@@ -167,13 +167,18 @@ namespace zalnotor.Utils
             StringBuilder retVal = new StringBuilder();
 
             int iEndVal = data.Length / iPasoUri;
+            int iIni = 0;
 
             for (int i = 0; i <= iEndVal; i++)
             {
+                int iLen = iPasoUri * (i + 1) - iIni;
+                if (i < iEndVal && char.IsHighSurrogate(data[iIni + iLen - 1]))
+                    iLen--; //no partir un par suplente
                 if (i < iEndVal)
-                    retVal.Append(Uri.EscapeDataString(data.Substring(iPasoUri * i, iPasoUri)));
+                    retVal.Append(Uri.EscapeDataString(data.Substring(iIni, iLen)));
                 else
-                    retVal.Append(Uri.EscapeDataString(data.Substring(iPasoUri * i)));
+                    retVal.Append(Uri.EscapeDataString(data.Substring(iIni)));
+                iIni += iLen;
             }
             return retVal.ToString();
         }
