@@ -127,6 +127,7 @@ namespace zalnotor.Tests
 		[Theory]
 		[InlineData ("es-ES", "AboutKey", "Acerca de")]
 		[InlineData ("es-MX", "AboutKey", "Acerca de")]
+		[InlineData ("zh-CN", "AboutKey", "关于")]
 		[InlineData ("ja-JP", "AboutKey", "About")]
 		[InlineData ("fr-FR", "NoSuchKey", "NoSuchKey")]
 		public void LangTextByCultureNeutralThenEnglish (string culture, string key, string text)

@@ -23,7 +23,7 @@ namespace zalnotor.Utils
         // IMPORTANTE, CUIDADIN, CUIDADIN!!!!!!!!
         // HE QUITADO el idioma zh-CHT (chino tradicional) PORQUE SE VE IGUAL QUE EL zh-CHS (chino simplificado) EN WINDOWS
         static internal string[] idioms = new string[] {
-            "es", "en", "fr", "de", "pt", "it", "pl", "ru", "zh-CHS"
+            "es", "en", "fr", "de", "pt", "it", "pl", "ru", "zh"
         };
 
         /// <summary>
@@ -1236,9 +1236,9 @@ namespace zalnotor.Utils
 
             // Obtenemos el índice de idioma
             int index = -1;
-            // A full culture name such as "zh-CHS" can only match here, since its two-letter code
-            // is "zh". The loop does not stop at a match, so the last matching entry wins. That is
-            // harmless only while idioms holds no duplicates.
+            // A neutral culture such as "zh" already matches here by its name. The loop does not
+            // stop at a match, so the last matching entry wins. That is harmless only while idioms
+            // holds no duplicates.
             for (int i = 0; i < num_idioms; i++)
                 if (idioms[i] == defaultCulture.Name)
                     index = i;
