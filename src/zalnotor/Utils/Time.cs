@@ -28,10 +28,12 @@ namespace zalnotor.Utils
                 {
                     tmRes = int.Parse(cadtime.Substring(0, p0)) * 60 * 60;
                     tmRes += int.Parse(cadtime.Substring(p0 + 1, 2)) * 60;
-                    tmRes += int.Parse(cadtime.Substring(p1 + 1, 2));
+                    if (p1 > 0)
+                        tmRes += int.Parse(cadtime.Substring(p1 + 1, 2));
                 }
                 catch
                 {
+                    tmRes = 0;
                 }
             }
 
