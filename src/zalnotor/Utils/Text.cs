@@ -200,7 +200,7 @@ namespace zalnotor.Utils
 
             foreach (var pair in pairs)
             {
-                var keyvalue = pair.Split('=');
+                var keyvalue = pair.Split(new char[] { '=' }, 2);
 
                 if (keyvalue.Length > 1)
                     try
