@@ -521,7 +521,7 @@ namespace zalnotor.Utils
             "No",
             "Nie",
             "Нет",
-            "号",
+            "否",
 
             // NotAttemptedKey
 
@@ -1197,7 +1197,7 @@ namespace zalnotor.Utils
             "Il servizio del corso e-learning di SYNOLOR è temporaneamente fuori servizio. Se il problema persiste, contattare il personale tecnico della piattaforma.",
             "Kursy SYNOLOR e-learning są czasowo nieczynne. Jeżeli problemy będą się powtarzać, skonsultuj się z obsługą techniczną platformy edukacyjnej.",
             "Работа курса SYNOLOR e-learnig временно прервана. Если проблема продолжается, пожалуйста свяжитесь с техническим персоналом учебного центра.",
-            "SYNOLOR 电子课程服务暂时失效，因为服务器软件不是最新。如果问题一直存在，请联系学习平台支持人员。",
+            "SYNOLOR 电子课程服务暂时失效。如果问题一直存在，请联系学习平台支持人员。",
 
             // CheckUserCreditKey
             
