@@ -39,7 +39,7 @@ namespace zalnotor.Logging
         private object lockLog = new object();
         private Action<string, LogLevel, Exception> Trace = (message, level, ex) =>
         {
-            if ((int)Level > 0 && level >= Level)
+            if (Level != LogLevel.Off && level >= Level)
             {
                 if (ex != null)
                 {
