@@ -261,6 +261,30 @@ namespace zalnotor.Tests
 			Assert.Equal (0, fifo.Read (read, 0, 10));
 		}
 
+		// AudioDevice plays at the channels it is opened with, and Close returns once its thread has left the callback
+		// that fills the pinned buffer.
+		[Fact]
+		public void AudioDevicePlaysItsFormatAndClosesAfterItsCallback ()
+		{
+			string folder = Android.App.Device.Folder;
+			Android.App.Device.Folder = Path.Combine (Path.GetTempPath (), "zalnotor-tests", Guid.NewGuid ().ToString ("n"));
+			try {
+				bool busy = false;
+				AudioDevice device = new AudioDevice (-1, false, 22050, 16, 2, (data, size, id) => {
+					busy = true;
+					System.Threading.Thread.Sleep (300);
+					busy = false;
+				});
+				device.Open (4096, 3, 0);
+				App.Until (() => busy);
+				device.Close ();
+				Assert.False (busy, "Close returned while the callback was running");
+			} finally {
+				Directory.Delete (Android.App.Device.Folder, true);
+				Android.App.Device.Folder = folder;
+			}
+		}
+
 		// AudioPlayer skips a 46-byte header and plays the rest at the device's channels and rate (campana.mp3: 0.648 s, mono, 32 kHz).
 		[Theory]
 		[InlineData (1, 22050)]

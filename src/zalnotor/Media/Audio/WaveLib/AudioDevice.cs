@@ -49,6 +49,7 @@ namespace zalnotor.Media.Audio.WaveLib
         private long samplesPlayed;
         private GCHandle gchData = default(GCHandle);
         private IntPtr ptrData = IntPtr.Zero;
+        private Thread thread;
 
         public delegate void AudioBufferCallback(IntPtr data, int size, int idCall);
 
@@ -122,7 +123,8 @@ namespace zalnotor.Media.Audio.WaveLib
 
         /// <summary>
         /// Stops before releasing, and clears Started between the two steps so the polling thread
-        /// exits its loop. Each step swallows errors so the pinned buffer is always freed.
+        /// exits its loop; it waits for that thread to end before releasing. Each step swallows
+        /// errors so the pinned buffer is always freed.
         /// </summary>
         public void Close()
         {
@@ -140,6 +142,10 @@ namespace zalnotor.Media.Audio.WaveLib
             }
             catch { }
             Started = false;
+            if (thread != null)
+            {
+                thread.Join();
+            }
             try
             {
                 if (audioPlayer != null)
@@ -208,7 +214,7 @@ namespace zalnotor.Media.Audio.WaveLib
                     }
                 }
                 Start();
-                Thread thread = new Thread(new ThreadStart(threadExecute));
+                thread = new Thread(new ThreadStart(threadExecute));
                 thread.Name = "AudioDevice";
                 thread.Priority = ThreadPriority.AboveNormal;
                 thread.IsBackground = true;
