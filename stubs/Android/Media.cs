@@ -26,7 +26,8 @@ namespace Android.Media
 
 	public enum Encoding
 	{
-		Pcm16bit = 2
+		Pcm16bit = 2,
+		Pcm8bit = 3
 	}
 
 	public enum AudioTrackMode

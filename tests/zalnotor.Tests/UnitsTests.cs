@@ -279,6 +279,8 @@ namespace zalnotor.Tests
 				App.Until (() => busy);
 				device.Close ();
 				Assert.False (busy, "Close returned while the callback was running");
+				byte[] speaker = File.ReadAllBytes (Path.Combine (Android.App.Device.Folder, "speaker.wav"));
+				Assert.Equal (2, BitConverter.ToInt16 (speaker, 22));
 			} finally {
 				Directory.Delete (Android.App.Device.Folder, true);
 				Android.App.Device.Folder = folder;

@@ -195,10 +195,10 @@ namespace zalnotor.Media.Audio.WaveLib
                 ptrData = gchData.AddrOfPinnedObject();
                 if (isInput)
                 {
-                    int minBufferSize = AudioRecord.GetMinBufferSize(mDataFormat.SampleRate, ChannelIn.Mono, Encoding.Pcm16bit);
+                    int minBufferSize = AudioRecord.GetMinBufferSize(mDataFormat.SampleRate, mDataFormat.ChannelsPerFrame == 2 ? ChannelIn.Stereo : ChannelIn.Mono, mDataFormat.BitsPerChannel == 8 ? Encoding.Pcm8bit : Encoding.Pcm16bit);
                     // The platform's minimum buffer size is used for the stream; the chunk size
                     // passed to the callback is bufferSize.
-                    audioRecorder = new AudioRecord(AudioSource.Mic, mDataFormat.SampleRate, ChannelIn.Mono, Encoding.Pcm16bit, minBufferSize);
+                    audioRecorder = new AudioRecord(AudioSource.Mic, mDataFormat.SampleRate, mDataFormat.ChannelsPerFrame == 2 ? ChannelIn.Stereo : ChannelIn.Mono, mDataFormat.BitsPerChannel == 8 ? Encoding.Pcm8bit : Encoding.Pcm16bit, minBufferSize);
                     if (audioRecorder.State != State.Initialized)
                     {
                         throw new Exception("audioRecorder initialization failed.");
@@ -206,8 +206,8 @@ namespace zalnotor.Media.Audio.WaveLib
                 }
                 else
                 {
-                    int minBufferSize = AudioTrack.GetMinBufferSize(mDataFormat.SampleRate, ChannelOut.Mono, Encoding.Pcm16bit);
-                    audioPlayer = new AudioTrack(Stream.Music, mDataFormat.SampleRate, ChannelOut.Mono, Encoding.Pcm16bit, minBufferSize, AudioTrackMode.Stream);
+                    int minBufferSize = AudioTrack.GetMinBufferSize(mDataFormat.SampleRate, mDataFormat.ChannelsPerFrame == 2 ? ChannelOut.Stereo : ChannelOut.Mono, mDataFormat.BitsPerChannel == 8 ? Encoding.Pcm8bit : Encoding.Pcm16bit);
+                    audioPlayer = new AudioTrack(Stream.Music, mDataFormat.SampleRate, mDataFormat.ChannelsPerFrame == 2 ? ChannelOut.Stereo : ChannelOut.Mono, mDataFormat.BitsPerChannel == 8 ? Encoding.Pcm8bit : Encoding.Pcm16bit, minBufferSize, AudioTrackMode.Stream);
                     if (audioPlayer.State != AudioTrackState.Initialized)
                     {
                         throw new Exception("AudioPlayer initialization failed.");
