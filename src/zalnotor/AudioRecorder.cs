@@ -1,6 +1,7 @@
 namespace zalnotor {
 	using System;
 	using System.IO;
+	using System.Runtime.CompilerServices;
 	using System.Threading;
 	using zalnotor.Logging;
 	using zalnotor.Media.Audio.WaveLib;
@@ -46,10 +47,12 @@ namespace zalnotor {
 				}
 				this.recorder = null;
 			}
+			this.timer.Dispose();
 			GC.SuppressFinalize(this);
 		}
 		
 		// Lectura del buffer de grabación
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		private void TimerOnTick(object obj) {
 			this.elapsedTime += TIME_INTERVAL;
 			// Ticks add 50 ms each, so recording stops itself after 3000000 ms.
@@ -70,6 +73,7 @@ namespace zalnotor {
 			}
 		}
 		
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		internal void StartRecording() {
 			if (this.recorder != null) {
 				if (this.recording)
@@ -93,6 +97,7 @@ namespace zalnotor {
 		}
 		
 		// Si se pulsa stop o alcanza tiempo máximo, se cancela último recuadro
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		internal void StopRecording(bool createAudioData = false) {
 			if (this.recorder != null && this.recording) {
 				this.audioDataBase64 = null;
