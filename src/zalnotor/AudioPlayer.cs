@@ -69,9 +69,9 @@ namespace zalnotor {
 					this.audioFile = string.Empty;
 					bool mp3 = file.ToLower().EndsWith(".mp3");
 					if (file.StartsWith("http://") || file.StartsWith("https://")) {
-						var wc = new WebClient();
-						byte[] data = wc.DownloadData(file);
-						wc.Dispose();
+						byte[] data;
+						using (var wc = new WebClient())
+							data = wc.DownloadData(file);
 						if (data != null) {
 							if (mp3) {
 								var ms = new MemoryStream(data);
