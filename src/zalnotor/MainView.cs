@@ -734,7 +734,7 @@ namespace zalnotor
 										if (f.File == fileMaster) {
 											fileLesson = f;
 											// 6 is used when Version does not parse.
-											short version = 6;
+											short version;
 											if (!Int16.TryParse (f.Version, out version)) version = 6;
 											lmsPage.DownloadLessonFiles(lesson.Course, lesson.Lesson, String.Empty, version, true, String.Empty);
 										} else {
