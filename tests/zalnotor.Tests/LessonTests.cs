@@ -205,7 +205,7 @@ namespace zalnotor.Tests
 			}
 		}
 
-		// Issue 10: runtime 11's runtime.idx names a file never downloaded (crc -1); once the lesson's content is
+		// Runtime 11's runtime.idx names a file never downloaded (crc -1); once the lesson's content is
 		// stored, an offline launch after a restart still starts the lesson.
 		[Fact]
 		public void OfflineLaunchStartsWithARuntimeFileNeverDownloaded ()
