@@ -15,7 +15,7 @@ namespace zalnotor {
 		/// Paths being downloaded now; shared by all threads so the same file is never fetched
 		/// twice at once.
 		/// </summary>
-		private static List<string> dowloadingFile = new List<string>();
+		private static List<string> downloadingFiles = new List<string>();
 		
 		internal ContentDownloader() {
 		}
@@ -60,17 +60,17 @@ namespace zalnotor {
 				compmso.Dispose();
 				if(mso.Length > 0) {
 					var sb = new StringBuilder();
-					var br0 = new BinaryReader(mso);
+					var reader = new BinaryReader(mso);
 					{
 						// After unpacking, the index holds a count, then for each entry a uint
 						// crc, an Int16 length and that many ISO-8859-1 bytes.
-						int cnt = br0.ReadInt32();
-						uint crc; short type; string s;
+						int cnt = reader.ReadInt32();
+						uint crc; short len; string s;
 						for(int i=0; i<cnt; i++) {
-							crc = br0.ReadUInt32();
-							type = br0.ReadInt16();
-							byte[] bytes = br0.ReadBytes(type);
-							s = Encoding.GetEncoding("ISO-8859-1").GetString (bytes,0,type);
+							crc = reader.ReadUInt32();
+							len = reader.ReadInt16();
+							byte[] bytes = reader.ReadBytes(len);
+							s = Encoding.GetEncoding("ISO-8859-1").GetString (bytes,0,len);
 							// Saved as "name,crc" lines, the same format GetRuntimeFilesToDownload
 							// reads.
 							sb.Append( s + "," + crc.ToString() + "\n" );
@@ -113,10 +113,10 @@ namespace zalnotor {
 				using WebResponse resp = wr.GetResponse();
 				using Stream stream = resp.GetResponseStream();
 				
-				var br0 = new BinaryReader(stream);
+				var reader = new BinaryReader(stream);
 				// Reads only the first 4 bytes of the remote file as its CRC; on failure returns
 				// an empty string.
-				remoteCrc = br0.ReadUInt32().ToString();
+				remoteCrc = reader.ReadUInt32().ToString();
 
 				stream.Dispose();
 				resp.Close();
@@ -140,9 +140,9 @@ namespace zalnotor {
 				string fileName = localPath.Substring(localPath.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 				string folderSt = FIO.GetStorageFolder(localPath, true);
 				storageFile = Path.Combine(folderSt, fileName);
-				lock (ContentDownloader.dowloadingFile) {
-					if (!ContentDownloader.dowloadingFile.Contains(filePath))
-						ContentDownloader.dowloadingFile.Add(filePath);
+				lock (ContentDownloader.downloadingFiles) {
+					if (!ContentDownloader.downloadingFiles.Contains(filePath))
+						ContentDownloader.downloadingFiles.Add(filePath);
 					else
 						result = true;
 				}
@@ -151,8 +151,8 @@ namespace zalnotor {
 				if (result) {
 					while (result) {
 						Thread.Sleep(100);
-						lock (ContentDownloader.dowloadingFile) {
-							result = ContentDownloader.dowloadingFile.Contains(filePath);
+						lock (ContentDownloader.downloadingFiles) {
+							result = ContentDownloader.downloadingFiles.Contains(filePath);
 						}
 					}
 					return File.Exists(storageFile);
@@ -189,8 +189,8 @@ namespace zalnotor {
 				try { File.Delete(storageFile); } catch {}
 			}
 			// Always released, even on failure, so waiting threads stop polling.
-			lock (ContentDownloader.dowloadingFile) {
-				ContentDownloader.dowloadingFile.Remove(filePath);
+			lock (ContentDownloader.downloadingFiles) {
+				ContentDownloader.downloadingFiles.Remove(filePath);
 			}
 			return result;
 		}
