@@ -47,7 +47,7 @@ namespace zalnotor {
 				if (ContentDownloader.Download(file))
 					httpResult = 200;
 			} catch (Exception ex) {
-				LogEvent.Log.Error(string.Concat("BackDownloadFile " + subgroup + " - " + file + " - " + ex.Message));
+				LogEvent.Log.Error("BackDownloadFile " + subgroup + " - " + file + " - " + ex.Message);
 			}
 			dfile.Status = httpResult;
 			if (httpResult == 200)

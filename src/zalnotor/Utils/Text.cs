@@ -255,7 +255,7 @@ namespace zalnotor.Utils
             }
 
             int len = value.Length;
-            bool firstUsefulChar = false;
+            bool needsEncoding = false;
 
             //buscar si hay algún valor no explicito
             for (int j = 0; j < len; j++)
@@ -265,12 +265,12 @@ namespace zalnotor.Utils
                         ||
                     (c == '\"' || c == '\'' || c == '<' || c == '>' || c == '\\'))
                 {
-                    firstUsefulChar = true;
+                    needsEncoding = true;
                     break;
                 }
             }
 
-            if (!firstUsefulChar)
+            if (!needsEncoding)
             {
                 return (addDoubleQuotes ? "\"" + value + "\"" : value);
             }
