@@ -499,8 +499,8 @@ namespace zalnotor
 
 		void CreateHtmlFilesInLocalFolder()
 		{			
-			bool isFirstLunch = Settings.IsFirstLunchAfterUpdate ();
-            if (isFirstLunch) {
+			bool isFirstLaunch = Settings.IsFirstLaunchAfterUpdate ();
+            if (isFirstLaunch) {
             	try{
             		var dataPath = Program.GetDirectoryAppData(true);
             		var files = Directory.GetFiles (dataPath);
@@ -537,11 +537,11 @@ namespace zalnotor
 				string file = Path.Combine (folder, "start.htm");
                 // After an update, the pages are recopied even when they exist, so old asset
                 // versions are not kept.
-                if (!File.Exists (file) || isFirstLunch) {
+                if (!File.Exists (file) || isFirstLaunch) {
 					CopyFile ("start.htm", file);
 				}
 				file = Path.Combine (folder, "launcher.htm");
-                if (!File.Exists (file) || isFirstLunch) {
+                if (!File.Exists (file) || isFirstLaunch) {
 					CopyFile ("launcher.htm", file);
 
 					// downloader.htm is a copy of launcher.htm and is refreshed only together with

@@ -41,19 +41,19 @@ namespace zalnotor.Utils
 
         internal static string GetData()
         {
-            StringBuilder rgb = new StringBuilder();
+            StringBuilder data = new StringBuilder();
 
             try
             {
                 foreach (KeyValuePair<string, Object> entry in dict)
                 {
-                    rgb.Append(string.Empty + entry.Key + "=" + Uri.EscapeDataString(entry.Value.ToString()) + "\n");
+                    data.Append(string.Empty + entry.Key + "=" + Uri.EscapeDataString(entry.Value.ToString()) + "\n");
                 }
             }
             catch
             {
             }
-            return rgb.ToString();
+            return data.ToString();
         }
 
         internal static string Load(string key)
@@ -105,7 +105,7 @@ namespace zalnotor.Utils
             }
         }
 
-        internal static bool IsFirstLunchAfterUpdate()
+        internal static bool IsFirstLaunchAfterUpdate()
         {
             bool res = false;
             int versionCode = 0;
