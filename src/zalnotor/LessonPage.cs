@@ -66,10 +66,10 @@ namespace zalnotor
 			this.webView.Settings.SetSupportZoom(true);
 			this.webView.Settings.BuiltInZoomControls = true;
 			this.webView.Settings.DisplayZoomControls = false;
-			if ((int)Build.VERSION.SdkInt >= 16)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.Jellybean)
 			{
 				this.webView.Settings.AllowUniversalAccessFromFileURLs = false;
-				if ((int)Build.VERSION.SdkInt >= 17)
+				if (Build.VERSION.SdkInt >= BuildVersionCodes.JellybeanMr1)
 				{
 					this.webView.Settings.MediaPlaybackRequiresUserGesture = false;
 				}
@@ -216,7 +216,7 @@ namespace zalnotor
 					string jscript = "(function() { var ret=''; try { ret=''+" + script + " } catch (e) { } AndroidGateway.jsReturnString(ret); })()";
 					MainView._this.InvokeOnMainThread(() =>
 						{
-							if ((int)Build.VERSION.SdkInt >= 19)
+							if (Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat)
 							{
 								this.webView.EvaluateJavascript(jscript, null);
 							}
@@ -241,7 +241,7 @@ namespace zalnotor
 				{
 					try
 					{
-						if ((int)Build.VERSION.SdkInt >= 19)
+						if (Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat)
 						{
 							this.webView.EvaluateJavascript(script, null);
 						}
@@ -498,7 +498,7 @@ namespace zalnotor
 		private void InitializeLesson()
 		{
 			if (this.currentLesson == null) return;
-			if ((int)Build.VERSION.SdkInt < 19)
+			if (Build.VERSION.SdkInt < BuildVersionCodes.Kitkat)
 			{
 				// In Android < 4.4 with WebView loaded from local files localStorage fails always. Data must be saved in the index
 				this.ExecuteScript("localStorage.setItem=SetItemDataStorage; window.SetDataStorage('" + Text.jsStringEncode(Settings.GetData()) + "');");

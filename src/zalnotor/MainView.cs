@@ -150,7 +150,7 @@ namespace zalnotor
 			view.SetBackgroundColor(Android.Graphics.Color.Argb(255, 90, 163, 39));
 
 
-			if (Program.APP_DEBUG && (int)Android.OS.Build.VERSION.SdkInt >= 19) {
+			if (Program.APP_DEBUG && Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Kitkat) {
 				Android.Webkit.WebView.SetWebContentsDebuggingEnabled (true);
 			}
 

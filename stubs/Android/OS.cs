@@ -34,6 +34,7 @@ namespace Android.OS
 	{
 		Jellybean = 16,
 		JellybeanMr1 = 17,
+		JellybeanMr2 = 18,
 		Kitkat = 19,
 		P = 28
 	}

@@ -14,10 +14,10 @@ namespace zalnotor.Utils
             {
                 string storageFolder = Program.GetDirectoryAppData(true);
 
-                string path2 = fileName.Substring(0, fileName.LastIndexOf(Path.DirectorySeparatorChar) + 1);
-                if (!string.IsNullOrEmpty(path2) && path2 != string.Empty + Path.DirectorySeparatorChar)
+                string subFolder = fileName.Substring(0, fileName.LastIndexOf(Path.DirectorySeparatorChar) + 1);
+                if (!string.IsNullOrEmpty(subFolder) && subFolder != string.Empty + Path.DirectorySeparatorChar)
                 {
-                    storageFolder = Path.Combine(storageFolder, path2);
+                    storageFolder = Path.Combine(storageFolder, subFolder);
                 }
 
                 if (create && !Directory.Exists(storageFolder))
@@ -106,7 +106,7 @@ namespace zalnotor.Utils
             {
                 StatFs statFs = new StatFs(folder);
 
-                if ((int)Build.VERSION.SdkInt < 18)
+                if (Build.VERSION.SdkInt < BuildVersionCodes.JellybeanMr2)
                 {
                     res = ((ulong)statFs.BlockCount - (ulong)statFs.AvailableBlocks) * (ulong)statFs.BlockSize;
                 }
@@ -137,7 +137,7 @@ namespace zalnotor.Utils
 
             StatFs statFs = new StatFs(folder);
 
-            if ((int)Build.VERSION.SdkInt < 18)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.JellybeanMr2)
             {
                 spaceRes = ((ulong)statFs.AvailableBlocks * (ulong)statFs.BlockSize);
             }
