@@ -531,7 +531,7 @@ namespace zalnotor
 			}
 			catch{}
 			string lessonLocation = Text.jsStringEncode(currentLesson.LessonLocation);
-			currentLesson.LastAccess = this.lastSessionTime = DateTime.UtcNow.Ticks / 10000000;
+			currentLesson.LastAccess = this.lastSessionTime = DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond;
 			string strChapter = this.chapter > 0 ? "SynolorHtmlCourse.capitulo = " + this.chapter + ";\r\n" : string.Empty;
 			string script = "" +
 				"SynolorHtmlCourse.runtime_path = 'runtimes/runtime" + this.currentRuntime.Version + "/';\r\n" +
@@ -586,21 +586,21 @@ namespace zalnotor
 		private bool IsRuntimeAvailable()
 		{
 			bool ok = true;
-			string filePath = "data" + Path.DirectorySeparatorChar + "runtimes" + Path.DirectorySeparatorChar + "runtime" + this.currentRuntime.Version + Path.DirectorySeparatorChar;
-			string md5FilePath = filePath + "runtime.idx";
-			bool md5Available = FIO.FileExists(md5FilePath);
-			if(md5Available)
+			string runtimePath = "data" + Path.DirectorySeparatorChar + "runtimes" + Path.DirectorySeparatorChar + "runtime" + this.currentRuntime.Version + Path.DirectorySeparatorChar;
+			string localFilePath = runtimePath + "runtime.idx";
+			bool fileExists = FIO.FileExists(localFilePath);
+			if(fileExists)
 			{
-				IList<string> lines = FIO.GetLinesFromFile(md5FilePath);
+				IList<string> lines = FIO.GetLinesFromFile(localFilePath);
 				foreach(string l in lines)
 				{
 					string[] fileData = l.Split(',');
 					string path = fileData[0].Trim();
 					if(!string.IsNullOrEmpty(path) && (fileData.Length < 2 || fileData[1].Trim() != "-1"))
 					{
-						md5FilePath = filePath + path.Replace("/", string.Empty + Path.DirectorySeparatorChar);
-						md5Available = FIO.FileExists(md5FilePath);
-						if(!md5Available)
+						localFilePath = runtimePath + path.Replace("/", string.Empty + Path.DirectorySeparatorChar);
+						fileExists = FIO.FileExists(localFilePath);
+						if(!fileExists)
 						{
 							ok = false;
 							break;
@@ -616,9 +616,9 @@ namespace zalnotor
 					if(this.currentRuntime.Version == 11)
 					{
 						string courseLesson = "curso" + courseBaseCode + "/curso.paq/curso.xml";
-						md5FilePath = "data" + Path.DirectorySeparatorChar + courseLesson.Replace("/", string.Empty + Path.DirectorySeparatorChar);
-						md5Available = FIO.FileExists(md5FilePath);
-						if(md5Available)
+						localFilePath = "data" + Path.DirectorySeparatorChar + courseLesson.Replace("/", string.Empty + Path.DirectorySeparatorChar);
+						fileExists = FIO.FileExists(localFilePath);
+						if(fileExists)
 						{
 							this.availableFiles.Add(courseLesson);
 							int lessonBase = int.Parse(this.currentLesson.LessonBase) - 1;
@@ -631,9 +631,9 @@ namespace zalnotor
 							if(!string.IsNullOrEmpty(courseBaseAltCode))
 							{
 								courseLesson = "curso" + courseBaseAltCode + "/curso.paq/curso.xml";
-								md5FilePath = "data" + Path.DirectorySeparatorChar + courseLesson.Replace("/", string.Empty + Path.DirectorySeparatorChar);
-								md5Available = FIO.FileExists(md5FilePath);
-								if(md5Available)
+								localFilePath = "data" + Path.DirectorySeparatorChar + courseLesson.Replace("/", string.Empty + Path.DirectorySeparatorChar);
+								fileExists = FIO.FileExists(localFilePath);
+								if(fileExists)
 								{
 									this.availableFiles.Add(courseLesson);
 									lessonBase = int.Parse(this.currentLesson.LessonBase) - 1;
@@ -663,11 +663,11 @@ namespace zalnotor
 					{
 						foreach(string c in courseFiles)
 						{
-							md5FilePath = "data" + Path.DirectorySeparatorChar + c.Replace("/", string.Empty + Path.DirectorySeparatorChar);
-							md5Available = FIO.FileExists(md5FilePath);
-							if(!md5Available)
+							localFilePath = "data" + Path.DirectorySeparatorChar + c.Replace("/", string.Empty + Path.DirectorySeparatorChar);
+							fileExists = FIO.FileExists(localFilePath);
+							if(!fileExists)
 							{
-								if(!string.IsNullOrEmpty(courseBaseAltCode) && md5FilePath.Contains("curso" + courseBaseAltCode))
+								if(!string.IsNullOrEmpty(courseBaseAltCode) && localFilePath.Contains("curso" + courseBaseAltCode))
 								{
 									continue;
 								}
@@ -711,7 +711,6 @@ namespace zalnotor
 		}
 		private bool DownloadRuntimeFiles()
         {
-			long sessionId = DateTime.Now.Ticks;
 			Task<bool> ret = Task.Factory.StartNew<bool>(() =>
 				{
 					bool dOk = false;
@@ -724,8 +723,8 @@ namespace zalnotor
 						}
 						string[] fileData;
 						string f, crc;
-						string runtimeVersion = "runtimes/runtime" + this.currentRuntime.Version + "/";
-						if(ContentDownloader.Download(runtimeVersion + "runtime.idx"))
+						string runtimePath = "runtimes/runtime" + this.currentRuntime.Version + "/";
+						if(ContentDownloader.Download(runtimePath + "runtime.idx"))
 						{
 							List<string> runtimeFilesToDownload = ContentDownloader.GetRuntimeFilesToDownload("runtime.idx", this.currentRuntime);
 							List<string> contentFiles = new List<string>();
@@ -801,7 +800,7 @@ namespace zalnotor
 									MainView._this.Progress.Show(true);
 								}
 								int i=0;
-								DownloadFiles downloader = new DownloadFiles();
+								DownloadFiles filesToDownload = new DownloadFiles();
 								foreach(string r in runtimeFilesToDownload)
 								{
 									if(++i % 10 == 0) System.Threading.Thread.Sleep(1);
@@ -809,7 +808,7 @@ namespace zalnotor
 									fileData = r.Split(',');	
 									f = fileData[0];
 									crc = fileData[1];
-									downloader.Add(runtimeVersion + f, crc);
+									filesToDownload.Add(runtimePath + f, crc);
 								}
 								foreach(string c in contentFiles)
 								{
@@ -818,27 +817,27 @@ namespace zalnotor
 									fileData = c.Split(',');
 									f = fileData[0];
 									crc = fileData[1];
-									downloader.Add(f, crc);
+									filesToDownload.Add(f, crc);
 								}
 								bool oneFileWasDownloaded = false;
-								downloader.Start();
-								int list = 0;
-								while(list < totalFiles)
+								filesToDownload.Start();
+								int downloadedCount = 0;
+								while(downloadedCount < totalFiles)
 								{
-									if(MainView._this.IsCanceled || downloader.IsAnyError)
+									if(MainView._this.IsCanceled || filesToDownload.IsAnyError)
 									{
 										dOk = false;
 										break;
 									}
-									DownloadFile file = downloader.GetFirstDownloadedFile(false);
+									DownloadFile file = filesToDownload.GetFirstDownloadedFile(false);
 									if(file != null)
 									{
-										list++;
-										if(!this.downloader) MainView._this.Progress.SetProgress(list, totalFiles);
+										downloadedCount++;
+										if(!this.downloader) MainView._this.Progress.SetProgress(downloadedCount, totalFiles);
 										crc = file.Version;
-										if(file.File.StartsWith(runtimeVersion))
+										if(file.File.StartsWith(runtimePath))
 										{
-											f = file.File.Substring(runtimeVersion.Length);
+											f = file.File.Substring(runtimePath.Length);
 											RuntimeFile rf = ContentDownloader.FindRuntimeFileByFileName(f, this.currentRuntime.RuntimeFiles);
 											if(rf == null)
 											{
@@ -890,8 +889,7 @@ namespace zalnotor
 					if(!this.downloader) MainView._this.Progress.Hide();
 					return dOk;
 				});
-			bool ok = ret.Result;
-			return ok;
+			return ret.Result;
         }
 		private Downloads GetDownloadsRecord(string course, string lesson, bool create=false)
 		{
@@ -914,7 +912,7 @@ namespace zalnotor
 			}
 			return downloads;
 		}
-		private DownloadFile GetDowloadFile(List<DownloadFile> backDownloadFiles, string fileName)
+		private DownloadFile GetDownloadFile(List<DownloadFile> backDownloadFiles, string fileName)
 		{
 			foreach(DownloadFile d in backDownloadFiles)
 			{
@@ -932,7 +930,7 @@ namespace zalnotor
 				Downloads downloads = this.GetDownloadsRecord(courseBase, lessonBase);
 				if(downloads != null)
 				{
-					DownloadFile downloadFile = this.GetDowloadFile(downloads.DownloadFiles, courseBase + "-" + lessonBase);
+					DownloadFile downloadFile = this.GetDownloadFile(downloads.DownloadFiles, courseBase + "-" + lessonBase);
 					if(downloadFile != null)
 					{
 						downloads.DownloadFiles.Remove(downloadFile);
@@ -984,7 +982,7 @@ namespace zalnotor
 							{
 								this.ExecuteScript("Content.downloading = true; BarraBotones.MostrarIconoDescargando(true);");
 							}
-							DownloadFiles downloader = new DownloadFiles();
+							DownloadFiles filesToDownload = new DownloadFiles();
 							foreach(string cf in contentFilesLocal)
 							{
 								System.Threading.Thread.Sleep(1);
@@ -992,8 +990,8 @@ namespace zalnotor
 								fileData = cf.Split(',');
 								f = fileData[0];
 								crc = fileData[1];
-								DownloadFile bdf = downloader.Add(f, crc);
-								DownloadFile file = this.GetDowloadFile(backDownloadFiles, f);
+								DownloadFile bdf = filesToDownload.Add(f, crc);
+								DownloadFile file = this.GetDownloadFile(backDownloadFiles, f);
 								if(file != null)
 								{
 									backDownloadFiles.Remove(file);
@@ -1028,16 +1026,16 @@ namespace zalnotor
 										}
 									}
 								}
-								downloader.Start();
-								int list = 0;
-								while(list < totalFiles)
+								filesToDownload.Start();
+								int downloadedCount = 0;
+								while(downloadedCount < totalFiles)
 								{
 									System.Threading.Thread.Sleep(10);
 									if(MainView._this.IsCanceled) break;
-									DownloadFile file = downloader.GetFirstDownloadedFile(true);
+									DownloadFile file = filesToDownload.GetFirstDownloadedFile(true);
 									if(file != null)
 									{
-										list++;
+										downloadedCount++;
 										if(file.Status == 200)
 										{
 											crc = file.Version;
@@ -1225,7 +1223,7 @@ namespace zalnotor
 					}
 				}
 				catch{}
-				string fileNamePath = libCourse.Substring(14);
+				string libName = libCourse.Substring(14);
 				string[] fileData = null;
 				if(contentFile != null)
 				{
@@ -1235,7 +1233,7 @@ namespace zalnotor
 						fileName = fileData[0].ToLower();
 						crc = fileData[1];
 						filePath = libCourse + "/" + fileName;
-						if(contentFile.Path.Equals(fileNamePath + "/" + fileName))
+						if(contentFile.Path.Equals(libName + "/" + fileName))
 						{
 							if(!contentFile.Crc.Equals(crc))
 							{
@@ -1244,8 +1242,7 @@ namespace zalnotor
 							else
 							{
 								string pathFile =  dirPath + Path.DirectorySeparatorChar + fileName.Replace("/", string.Empty + Path.DirectorySeparatorChar);
-								bool newFile = FIO.FileExists(pathFile);
-								if(!newFile)
+								if(!FIO.FileExists(pathFile))
 								{
 									ret = filePath + "," + crc;
 								}
@@ -1269,7 +1266,7 @@ namespace zalnotor
 							continue;
 						}
 						crc = fileData[1];
-						if(libFile.Equals(fileNamePath + "/" + fileName))
+						if(libFile.Equals(libName + "/" + fileName))
 						{
 							ret = libCourse + "/" + fileName + "," + crc;
 							break;
@@ -1546,8 +1543,8 @@ namespace zalnotor
 									{
 										try
 										{
-											string initRecognizedSpeechRecognizer =  this.ExecuteScriptRetCode("(window.ReconocimientoVoz && ReconocimientoVoz.disponible) ? ReconocimientoVoz.disponible.toString() : \"\";");
-											if(initRecognizedSpeechRecognizer == "false" && NetworkInfo.GetNetWorkStatus() != NetworkStatus.Offline)
+											string speechRecognitionAvailable =  this.ExecuteScriptRetCode("(window.ReconocimientoVoz && ReconocimientoVoz.disponible) ? ReconocimientoVoz.disponible.toString() : \"\";");
+											if(speechRecognitionAvailable == "false" && NetworkInfo.GetNetWorkStatus() != NetworkStatus.Offline)
 											{
 												this.ExecuteScript("ReconocimientoVoz.Inicializar(ReconocimientoVoz.host, ReconocimientoVoz.idioma, ReconocimientoVoz.descripcionCliente);");
 											}
@@ -1900,12 +1897,12 @@ namespace zalnotor
 					return;
 				}
 				float score = float.Parse(strScore, CultureInfo.InvariantCulture);
-				long low = DateTime.UtcNow.Ticks / 10000000 - this.currentLesson.LastAccess;
-				this.currentLesson.SessionTime = Time.NumToStr(low);
-				long all = Time.StrToNum(this.currentLesson.TotalTime);
-				all += DateTime.UtcNow.Ticks / 10000000 - this.lastSessionTime;
-				this.currentLesson.TotalTime = Time.NumToStr(all);
-				this.lastSessionTime = DateTime.UtcNow.Ticks / 10000000;
+				long sessionTime = DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond - this.currentLesson.LastAccess;
+				this.currentLesson.SessionTime = Time.NumToStr(sessionTime);
+				long totalTime = Time.StrToNum(this.currentLesson.TotalTime);
+				totalTime += DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond - this.lastSessionTime;
+				this.currentLesson.TotalTime = Time.NumToStr(totalTime);
+				this.lastSessionTime = DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond;
 				this.currentLesson.OldLessonStatus = this.currentLesson.LessonStatus;
 				bool finished = false;
 				try
@@ -1987,7 +1984,7 @@ namespace zalnotor
 			{
 				return ok;
 			}
-			long currentDateInEpocMillis = (DateTime.UtcNow.Ticks / 10000000 - 62135596800) * 1000;
+			long currentDateInEpocMillis = (DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond - Time.epoch) * 1000;
 			string parameters = "Date=" + currentDateInEpocMillis.ToString();
 			try
 			{
