@@ -260,18 +260,17 @@ namespace zalnotor
 			pageLoaded = true;
 			MainView._this.RunningLesson = false;
 			// Send settings for WebView older than Android 4.4
-			bool cpvcr = true;
+			bool vcrAppInstalled = true;
 			if (Build.VERSION.SdkInt < BuildVersionCodes.Kitkat) {
 				ExecuteScript ("localStorage.setItem=SetItemDataStorage; window.SetDataStorage('" + Text.jsStringEncode (Settings.GetData ()) + "');");
 			}
 			try {
 				Android.App.Application.Context.PackageManager.GetPackageInfo("net.cae.zalnotorClass", 0);
 			} catch {
-				cpvcr = false;
+				vcrAppInstalled = false;
 			}
-			ExecuteScript("window.CAEWAY_APP_VCR=" + (cpvcr ? "true;" : "false;"));
-			string script = "window.CAEWAY_APP='" + (NetworkInfo.GetNetWorkStatus () == NetworkStatus.Offline ? "offline" : "online") + "';";
-			ExecuteScript (script);
+			ExecuteScript("window.CAEWAY_APP_VCR=" + (vcrAppInstalled ? "true;" : "false;"));
+			ExecuteScript ("window.CAEWAY_APP='" + (NetworkInfo.GetNetWorkStatus () == NetworkStatus.Offline ? "offline" : "online") + "';");
 		}
 
 		// This method launches a Lms page on HTTPS mode from the server
@@ -330,7 +329,6 @@ namespace zalnotor
 
 		private bool DownloadRuntimeFiles ()
 		{
-			long dateTicks = DateTime.Now.Ticks;
 			Task<bool> task = Task.Factory.StartNew (() => {
 				bool isDownloaded = false;
 				try {
@@ -338,16 +336,16 @@ namespace zalnotor
 					MainView._this.Progress.Show (false);
 					string baseRemoteDir = "runtimes/runtime" + currentRuntime.Version + "/";
 					if (ContentDownloader.Download (baseRemoteDir + "runtime.idx")) {
-						List<string> filesExistError = ContentDownloader.GetRuntimeFilesToDownload ("runtime.idx", currentRuntime);
+						List<string> runtimeFilesToDownload = ContentDownloader.GetRuntimeFilesToDownload ("runtime.idx", currentRuntime);
 						isDownloaded = true;
-						int countFiles = filesExistError.Count;
+						int countFiles = runtimeFilesToDownload.Count;
 						if (countFiles > 0) {
 							MainView._this.Progress.SetTextAction ("UpdatingRuntimeKey");
 							MainView._this.Progress.SetProgress (0, countFiles);
 							MainView._this.Progress.Show (true);
 							int cont = 0;
 							DownloadFiles filesToDownload = new DownloadFiles ();
-							foreach (string fileAttr in filesExistError) {
+							foreach (string fileAttr in runtimeFilesToDownload) {
 								if ((++cont % 10) == 0) {
 									Thread.Sleep (1);
 								}
@@ -402,8 +400,7 @@ namespace zalnotor
 				MainView._this.Progress.Hide ();
 				return isDownloaded;
 			});
-			bool bRet = task.Result;
-			return bRet;
+			return task.Result;
 		}
 
 		private void UpdateLessonResponse(string tname, Hashtable table, Lesson lesson)
@@ -428,7 +425,7 @@ namespace zalnotor
 						}
 						table["completion_status"] = completionStatus;
 						table["lesson_location"] = lesson.LessonLocation;
-						table["lastaccess"] = (lesson.LastAccess - 62135596800L) * 1000L;
+						table["lastaccess"] = (lesson.LastAccess - Time.epoch) * 1000L;
 						table["score"] = score_raw;
 						table["synchronized"] = lesson.IsSynchronized;
 					}
@@ -598,7 +595,7 @@ namespace zalnotor
 					string zalnotorLesson = "http://" + host + "/aula/mycourses/tabletcourse.rails";
 					string parameters = "session=" + currentSession + "&enrolmentid=" + lesson.EnrolmentId + "&activityid=" + lesson.CourseActivityId + "&submitdone=1" +
 						"&cmi_core_lesson_location=" + Text.UriEscapeLongDataString(lesson.LessonLocation) + "&cmi_core_lesson_status=" + lesson.LessonStatus + "&cmi_core_score_raw=" + lesson.ScoreRaw +
-						"&cmi_core_session_time=" + Uri.EscapeDataString(lesson.SessionTime) + "&old_lesson_status=" + lesson.OldLessonStatus + "&accesstime=" + (lesson.LastAccess - 62135596800L);
+						"&cmi_core_session_time=" + Uri.EscapeDataString(lesson.SessionTime) + "&old_lesson_status=" + lesson.OldLessonStatus + "&accesstime=" + (lesson.LastAccess - Time.epoch);
 					HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create (zalnotorLesson);
 					webRequest.Proxy = MainView.Proxy;
 					webRequest.Timeout = 30000;
@@ -1402,15 +1399,15 @@ namespace zalnotor
 		{
 			Task.Factory.StartNew (() => {
 				string leccionBase = curso+"-"+leccion;
-				string backupCurso = string.Empty;
+				string altCurso = string.Empty;
 				string altLeccionBase = string.Empty;
 				if (curso.StartsWith ("510309")) {
-					backupCurso = "570380" + (curso.Substring(6));
+					altCurso = "570380" + (curso.Substring(6));
 				} else if (curso.StartsWith ("570380")) {
-					backupCurso = "510309" + (curso.Substring(6));
+					altCurso = "510309" + (curso.Substring(6));
 				}
-				if (!string.IsNullOrEmpty(backupCurso)) {
-					altLeccionBase = backupCurso+"-"+leccion;
+				if (!string.IsNullOrEmpty(altCurso)) {
+					altLeccionBase = altCurso+"-"+leccion;
 				}
 				string error = string.Empty;
 				try {
@@ -1421,23 +1418,23 @@ namespace zalnotor
 							ulong freeSpaceBytes = FIO.GetFreeSpace (extpath);
 							if (freeSpaceBytes > 1048576000) {
 								MainView._this.BackDownloader.CancelResetGroup (curso);
-								Downloads courses = GetDownloadsRecord(curso, leccion, true);
-								foreach(DownloadFile dfile in courses.DownloadFiles) {
+								Downloads downloads = GetDownloadsRecord(curso, leccion, true);
+								foreach(DownloadFile dfile in downloads.DownloadFiles) {
 									if(dfile.Status >= 0 && dfile.Status != 200) {
 										dfile.Status = -1;
 									}
 
 								}
-								courses.DownloadFiles.Add(new DownloadFile(leccionBase, runtime+"", 0));
-								if (!string.IsNullOrEmpty(backupCurso)) {
-									MainView._this.BackDownloader.CancelResetGroup (backupCurso);
-									courses = GetDownloadsRecord(backupCurso, leccion, true);
-									foreach(DownloadFile dfile in courses.DownloadFiles) {
+								downloads.DownloadFiles.Add(new DownloadFile(leccionBase, runtime+"", 0));
+								if (!string.IsNullOrEmpty(altCurso)) {
+									MainView._this.BackDownloader.CancelResetGroup (altCurso);
+									downloads = GetDownloadsRecord(altCurso, leccion, true);
+									foreach(DownloadFile dfile in downloads.DownloadFiles) {
 										if(dfile.Status >= 0 && dfile.Status != 200) {
 											dfile.Status = -1;
 										}
 									}
-									courses.DownloadFiles.Add(new DownloadFile(altLeccionBase, runtime+"", 0));
+									downloads.DownloadFiles.Add(new DownloadFile(altLeccionBase, runtime+"", 0));
 								}
 								Lesson lesson = new Lesson();
 								lesson.Course = curso;
@@ -1468,13 +1465,13 @@ namespace zalnotor
 							if (string.IsNullOrEmpty(leccion)) {
 								// Cancel and reset all downloads
 								MainView._this.BackDownloader.Cancel (curso);
-								if (!string.IsNullOrEmpty(backupCurso)) {
-									MainView._this.BackDownloader.Cancel (backupCurso);
+								if (!string.IsNullOrEmpty(altCurso)) {
+									MainView._this.BackDownloader.Cancel (altCurso);
 								}
 							} else {
 								// Cancel and delete downloads in process for this lesson
 								MainView._this.BackDownloader.Cancel (leccionBase);
-								if (!string.IsNullOrEmpty(backupCurso)) {
+								if (!string.IsNullOrEmpty(altCurso)) {
 									MainView._this.BackDownloader.Cancel (altLeccionBase);
 								}
 							}
@@ -1484,7 +1481,7 @@ namespace zalnotor
 							bool updateDownloads = false;
 							Table<Downloads> tableDownloads = MainView._this.Mdb.TableDownloads;
 							foreach (Downloads downloads in tableDownloads) {
-								if (string.IsNullOrEmpty(curso) || (downloads.Course == curso) || (downloads.Course == backupCurso)) {
+								if (string.IsNullOrEmpty(curso) || (downloads.Course == curso) || (downloads.Course == altCurso)) {
 									if (string.IsNullOrEmpty(leccion) || (downloads.Lesson == leccion)) {
 										DownloadFile deleteDfile = null;
 										foreach (DownloadFile dfile in downloads.DownloadFiles) {
@@ -1755,10 +1752,10 @@ namespace zalnotor
 					oneLesson.TotalTime = totalTime;
 					oneLesson.IsSynchronized = true;
 				} else {
-					long stimeX = Time.StrToNum(oneLesson.SessionTime);
-					long stimeY = Time.StrToNum(totalTime);
-					stimeY += stimeX;
-					oneLesson.TotalTime = Time.NumToStr(stimeY);
+					long sessionSeconds = Time.StrToNum(oneLesson.SessionTime);
+					long totalSeconds = Time.StrToNum(totalTime);
+					totalSeconds += sessionSeconds;
+					oneLesson.TotalTime = Time.NumToStr(totalSeconds);
 				}
 				if (!oldLesson) {
 					tableLessons.AddItem (oneLesson);
@@ -1892,22 +1889,21 @@ namespace zalnotor
 
 		private void SaveResponse(string responseText, string signature, string command, Dictionary<string, string> query)
 		{
-			int isOk = responseText.IndexOf ("result: \"KO\"");
-			if (isOk == -1) {
+			if (responseText.IndexOf ("result: \"KO\"") == -1) {
 				string uniqueCommand = BuildCurrentCommandString (command, query);
-				string responseXmlNormalized = responseText.Replace ("signature: \"" + signature + "\"", "signature:\"XXX\"").Replace("\r\n","\n");
+				string normalizedResponse = responseText.Replace ("signature: \"" + signature + "\"", "signature:\"XXX\"").Replace("\r\n","\n");
 				Response responseDB = GetResponseFromCurrentCommand (command, query);
 				Table<Response> tableResponses = MainView._this.Mdb.TableResponse;
 				if (responseDB == null) {
 					responseDB = new Response ();
 					responseDB.SetCommand (uniqueCommand);
-					responseDB.SetResponse (responseXmlNormalized);
+					responseDB.SetResponse (normalizedResponse);
 					tableResponses.AddItem (responseDB);
 				} else {
 					if (responseDB.Command.StartsWith (server)) {
 						responseDB.SetCommand (uniqueCommand);
 					}
-					responseDB.SetResponse (responseXmlNormalized);
+					responseDB.SetResponse (normalizedResponse);
 					tableResponses.Updated ();
 				}
 				if (command.Equals("GET_ENROLMENT_CONTENT")) {
