@@ -75,12 +75,12 @@ namespace zalnotor {
 						if (data != null) {
 							if (mp3) {
 								var ms = new MemoryStream(data);
-								// MP3 is converted to WAV, called with 1 and 22050, before
+								// MP3 is converted to WAV, mono at the player's rate, before
 								// playing; other remote data is played as it arrives.
-								var mshw = (MemoryStream)AudioConverter.Mp3ToWav(ms, 1, 22050);
+								var wavStream = (MemoryStream)AudioConverter.Mp3ToWav(ms, 1, WavePlayer.FRECUENCIA);
 								ms.Dispose();
-								this.audioBytes = mshw.ToArray();
-								mshw.Dispose();
+								this.audioBytes = wavStream.ToArray();
+								wavStream.Dispose();
 							} else {
 								this.audioBytes = data;
 							}
@@ -89,15 +89,15 @@ namespace zalnotor {
 						// Slashes in a local file name become directory separators under the app
 						// data "data" folder.
 						string storageFile = Path.Combine(Program.GetDirectoryAppData(true), "data" + Path.DirectorySeparatorChar + file.Replace("/", string.Empty + Path.DirectorySeparatorChar));
-						byte[] encB = Security.ReadEncryptedBytes(storageFile);
+						byte[] fileBytes = Security.ReadEncryptedBytes(storageFile);
 						if (mp3) {
-							var ms = new MemoryStream(encB);
-							var mshw = (MemoryStream)AudioConverter.Mp3ToWav(ms, 1, 22050);
+							var ms = new MemoryStream(fileBytes);
+							var wavStream = (MemoryStream)AudioConverter.Mp3ToWav(ms, 1, WavePlayer.FRECUENCIA);
 							ms.Dispose();
-							this.audioBytes = mshw.ToArray();
-							mshw.Dispose();
+							this.audioBytes = wavStream.ToArray();
+							wavStream.Dispose();
 						} else {
-							this.audioBytes = encB;
+							this.audioBytes = fileBytes;
 						}
 					}
 					if (this.audioBytes != null)

@@ -119,8 +119,8 @@ namespace zalnotor {
 					// Reads every 4th byte, one per 4-byte frame, starting at offset 1 (the high
 					// byte of the first sample).
 					long start = 1L;									//comenzando a i=1 para no obtener el chunk largo en caso de error
-					long end = 0;
-					long maxi = wav.Length - 4;
+					long trimStart = 0;
+					long trimEnd = wav.Length - 4;
 					int val;
 					for(long i = start; i < wav.Length; i+=4) {
 						val = wav[i];
@@ -129,30 +129,30 @@ namespace zalnotor {
 						if(val > 0x0f && val < 0xf1) {
 							// Keeps 20000 bytes (5000 frames) of lead-in before the first loud
 							// frame.
-							end = i - 20000;
+							trimStart = i - 20000;
 							break;
 						}
 					}
-					if(end < start)
-						end = start;
+					if(trimStart < start)
+						trimStart = start;
 					
-					for(long i = (wav.Length & ~3L) - 3; i > end; i-=4) {		//son 2 canales
+					for(long i = (wav.Length & ~3L) - 3; i > trimStart; i-=4) {		//son 2 canales
 						val = wav[i];
 						if(val > 0x0f && val < 0xf1) {
 							// Likewise keeps 20000 bytes after the last loud frame, limited to the
 							// buffer end.
-							maxi = i + 20000;
+							trimEnd = i + 20000;
 							break;
 						}
 					}
-					if(maxi > wav.Length - 4)
-						maxi = wav.Length - 4;
+					if(trimEnd > wav.Length - 4)
+						trimEnd = wav.Length - 4;
 					
-					// One output byte per 4-byte frame; for example 80000 bytes between end and
-					// maxi give 20000 output bytes.
-					int outlen = (int)((maxi - end) / 4);
+					// One output byte per 4-byte frame; for example 80000 bytes between trimStart and
+					// trimEnd give 20000 output bytes.
+					int outlen = (int)((trimEnd - trimStart) / 4);
 					byte[] outwav = new byte[outlen];
-					start = end;
+					start = trimStart;
 					for(int i = 0; i < outlen; i++) {
 						outwav[i] = wav[start];
 						start += 4;

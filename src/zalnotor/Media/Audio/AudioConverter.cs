@@ -60,7 +60,7 @@ namespace zalnotor.Media.Audio
             writer.Write(dataSize + WAV_HEADER_SIZE - 8);
             writer.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
             writer.Write(18);
-            writer.Write((short)1);
+            writer.Write((short)WaveLib.WaveFormats.Pcm);
             writer.Write((short)channels);
             writer.Write(rate);
             writer.Write(rate * channels * 2);

@@ -72,12 +72,12 @@ namespace zalnotor.Media.Audio.WaveLib
         {
             get
             {
-                bool a = !m_Finished;
-                if (a)
+                bool alive = !m_Finished;
+                if (alive)
                 {
-                    a = m_AudioDevice.IsAlive;
+                    alive = m_AudioDevice.IsAlive;
                 }
-                return a;
+                return alive;
             }
         }
 
