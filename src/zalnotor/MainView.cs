@@ -145,8 +145,7 @@ namespace zalnotor
 			StrictMode.SetThreadPolicy(policy);
 
 			SetContentView(Resource.Layout.main);
-			View v = this.FindViewById<View>(Resource.Id.main_layout);
-			view = (ViewGroup)v.Parent;
+			view = (ViewGroup)this.FindViewById<View>(Resource.Id.main_layout).Parent;
 			view.SetBackgroundColor(Android.Graphics.Color.Argb(255, 90, 163, 39));
 
 
@@ -549,9 +548,9 @@ namespace zalnotor
 					CopyFile ("launcher.htm", Path.Combine (folder, "downloader.htm"));
 				}
 
-				var filex = new Java.IO.File (this.GetExternalFilesDir (null) +"/"+".nomedia");
-				if(!filex.Exists())
-					filex.CreateNewFile();
+				var noMediaFile = new Java.IO.File (this.GetExternalFilesDir (null) +"/"+".nomedia");
+				if(!noMediaFile.Exists())
+					noMediaFile.CreateNewFile();
 				
 
 			} catch (Exception ex) {
@@ -898,9 +897,9 @@ namespace zalnotor
 			long ret = 0;
 			try{
 	            var info = new ActivityManager.MemoryInfo();
-	            var mi = (ActivityManager)Application.Context.GetSystemService(Context.ActivityService);
-	            mi.GetMemoryInfo(info);
-	            mi.Dispose();
+	            var activityManager = (ActivityManager)Application.Context.GetSystemService(Context.ActivityService);
+	            activityManager.GetMemoryInfo(info);
+	            activityManager.Dispose();
 	            // This returns bytes: total device memory by default, available memory when asked,
 	            // and 0 on any failure.
 	            ret = info.TotalMem;

@@ -128,18 +128,18 @@ namespace zalnotor
                         // Each request reads through its own buffer, so requests can be served at the same time.
                         byte[] buffer = new byte[4096];
 
-                        // co is the running file offset, passed so the key position carries on
+                        // offset is the running file offset, passed so the key position carries on
                         // across 4096-byte chunks.
-                        int count, co = 0;
+                        int count, offset = 0;
 
                         while ((count = input.Read(buffer, 0, buffer.Length)) > 0)
                         {
                             if (key != null)
                             {
-                                zalnotor.Utils.Security.XORBuffer(buffer, key, co, count);
+                                zalnotor.Utils.Security.XORBuffer(buffer, key, offset, count);
                             }
 
-                            co += count;
+                            offset += count;
                             output.Write(buffer, 0, count);
                         }
                         output.Flush();
