@@ -193,12 +193,15 @@ namespace zalnotor.Media.Audio.WaveLib
                 // freed in Close.
                 gchData = GCHandle.Alloc(bufferData, GCHandleType.Pinned);
                 ptrData = gchData.AddrOfPinnedObject();
+                // The stream opens at the device's sample size and channels.
+                Encoding encoding = mDataFormat.BitsPerChannel == 8 ? Encoding.Pcm8bit : Encoding.Pcm16bit;
                 if (isInput)
                 {
-                    int minBufferSize = AudioRecord.GetMinBufferSize(mDataFormat.SampleRate, mDataFormat.ChannelsPerFrame == 2 ? ChannelIn.Stereo : ChannelIn.Mono, mDataFormat.BitsPerChannel == 8 ? Encoding.Pcm8bit : Encoding.Pcm16bit);
+                    ChannelIn channels = mDataFormat.ChannelsPerFrame == 2 ? ChannelIn.Stereo : ChannelIn.Mono;
+                    int minBufferSize = AudioRecord.GetMinBufferSize(mDataFormat.SampleRate, channels, encoding);
                     // The platform's minimum buffer size is used for the stream; the chunk size
                     // passed to the callback is bufferSize.
-                    audioRecorder = new AudioRecord(AudioSource.Mic, mDataFormat.SampleRate, mDataFormat.ChannelsPerFrame == 2 ? ChannelIn.Stereo : ChannelIn.Mono, mDataFormat.BitsPerChannel == 8 ? Encoding.Pcm8bit : Encoding.Pcm16bit, minBufferSize);
+                    audioRecorder = new AudioRecord(AudioSource.Mic, mDataFormat.SampleRate, channels, encoding, minBufferSize);
                     if (audioRecorder.State != State.Initialized)
                     {
                         throw new Exception("audioRecorder initialization failed.");
@@ -206,8 +209,9 @@ namespace zalnotor.Media.Audio.WaveLib
                 }
                 else
                 {
-                    int minBufferSize = AudioTrack.GetMinBufferSize(mDataFormat.SampleRate, mDataFormat.ChannelsPerFrame == 2 ? ChannelOut.Stereo : ChannelOut.Mono, mDataFormat.BitsPerChannel == 8 ? Encoding.Pcm8bit : Encoding.Pcm16bit);
-                    audioPlayer = new AudioTrack(Stream.Music, mDataFormat.SampleRate, mDataFormat.ChannelsPerFrame == 2 ? ChannelOut.Stereo : ChannelOut.Mono, mDataFormat.BitsPerChannel == 8 ? Encoding.Pcm8bit : Encoding.Pcm16bit, minBufferSize, AudioTrackMode.Stream);
+                    ChannelOut channels = mDataFormat.ChannelsPerFrame == 2 ? ChannelOut.Stereo : ChannelOut.Mono;
+                    int minBufferSize = AudioTrack.GetMinBufferSize(mDataFormat.SampleRate, channels, encoding);
+                    audioPlayer = new AudioTrack(Stream.Music, mDataFormat.SampleRate, channels, encoding, minBufferSize, AudioTrackMode.Stream);
                     if (audioPlayer.State != AudioTrackState.Initialized)
                     {
                         throw new Exception("AudioPlayer initialization failed.");
