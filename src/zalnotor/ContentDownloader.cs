@@ -117,9 +117,6 @@ namespace zalnotor {
 				// Reads only the first 4 bytes of the remote file as its CRC; on failure returns
 				// an empty string.
 				remoteCrc = reader.ReadUInt32().ToString();
-
-				stream.Dispose();
-				resp.Close();
 			} catch (Exception ex) {
 				LogEvent.Log.Warn("GetRemoteCrc " + filePath + " - " + ex.Message);
 			}
@@ -178,8 +175,6 @@ namespace zalnotor {
 					}
 					fs.Flush();
 				}
-				stream.Dispose();
-				resp.Close();
 				result = true;
 			} catch (Exception ex) {
 				LogEvent.Log.Error("Download " + filePath + " - " + ex.Message);
