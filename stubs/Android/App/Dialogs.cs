@@ -210,11 +210,13 @@ namespace Android.App
 			Dismiss();
 		}
 
+		// Printed once the dialog is closed, so whoever reads the line finds it gone.
 		public override void Dismiss()
 		{
-			if (IsShowing)
-				Log.Print("progress: hidden");
+			bool showing = IsShowing;
 			base.Dismiss();
+			if (showing)
+				Log.Print("progress: hidden");
 		}
 	}
 }
