@@ -198,11 +198,13 @@ namespace Android.App
 			this.style = style;
 		}
 
+		// Show and Dismiss print once the dialog is open or closed, so whoever reads the line finds it so.
 		public override void Show()
 		{
-			if (!IsShowing)
-				Log.Print("progress: " + message);
+			bool showing = IsShowing;
 			base.Show();
+			if (!showing)
+				Log.Print("progress: " + message);
 		}
 
 		public void Hide()
@@ -210,7 +212,6 @@ namespace Android.App
 			Dismiss();
 		}
 
-		// Printed once the dialog is closed, so whoever reads the line finds it gone.
 		public override void Dismiss()
 		{
 			bool showing = IsShowing;
